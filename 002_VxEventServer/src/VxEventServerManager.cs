@@ -194,7 +194,7 @@ namespace VxEventServer
 
         public void Dispose()
         { 
-
+            _VxEventHandler?.Dispose();
         }
 
         public void PrintStatus()

@@ -2,6 +2,7 @@ using EventMonitorConfigTool.Utils;
 using Pelco.Phoenix.Common.ViewModel;
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace EventMonitorConfigTool.Models
 {
@@ -67,7 +68,57 @@ namespace EventMonitorConfigTool.Models
 			}
 		}
 
+		/// <summary>
+		/// Creates the model from a Vx alarm device; its online/offline alarm comes first in Alarms.
+		/// </summary>
+		public AlarmDeviceModel(VxEvents.AlarmDevice device)
+		{
+			DeviceType = device.DeviceType;
+			DeviceVendor = device.DeviceVendor;
+			DeviceName = device.DeviceName;
+			DeviceIp = device.DeviceIP;
+			HeartbeatGap = device.HeartbeatGap;
+			HeartbeatRecovery = device.HeartbeatRecovery;
+			HeartbeatFrequency = device.HeartbeatFrequency;
+			PollFrequency = device.PollFrequency;
+			Die = device.Die;
+			Enabled = device.Enabled;
+			InterfaceType = device.InterfaceType;
+			ModbusBitMask = device.ModbusBitMask;
+			ModbusRegisterAddress = device.ModbusRegisterAddress;
+			NumberInputs = device.NumberInputs;
+			NumberOutputs = device.NumberOutputs;
+			TcpPort = device.TcpPort;
+			StartInputs = device.StartInputs;
+			StartOutputs = device.StartOutputs;
+			StartHolding = device.StartHolding;
+			UnitId = device.UnitId;
+
+			Alarms = new ObservableCollection<AlarmModel>();
+
+			if (device.OnlineOfflineAlarm != null)
+			{
+				Alarms.Add(new AlarmModel(device.OnlineOfflineAlarm, true));
+			}
+
+			if (device.alarms != null)
+			{
+				foreach (VxEvents.Alarm alarm in device.alarms)
+				{
+					Alarms.Add(new AlarmModel(alarm, false));
+				}
+			}
+		}
+
 		public ObservableCollection<AlarmModel> Alarms { get; set; }
+
+		/// <summary>
+		/// Modbus numbers that no form edits; they are kept from the loaded file.
+		/// </summary>
+		public string StartInputs { get; set; }
+		public string StartOutputs { get; set; }
+		public string StartHolding { get; set; }
+		public string UnitId { get; set; }
 
 		public string DeviceIp
 		{
@@ -337,6 +388,63 @@ namespace EventMonitorConfigTool.Models
 			AlarmDeviceModel ret = new AlarmDeviceModel(this, false);
 
 			return ret;
+		}
+
+		/// <summary>
+		/// Takes the settings of an edited copy (see the copy constructor); the alarms and the
+		/// numbers no form edits stay as they are.
+		/// </summary>
+		public void Update(AlarmDeviceModel other)
+		{
+			DeviceType = other.DeviceType;
+			DeviceVendor = other.DeviceVendor;
+			DeviceName = other.DeviceName;
+			DeviceIp = other.DeviceIp;
+			HeartbeatGap = other.HeartbeatGap;
+			HeartbeatRecovery = other.HeartbeatRecovery;
+			HeartbeatFrequency = other.HeartbeatFrequency;
+			PollFrequency = other.PollFrequency;
+			Die = other.Die;
+			Enabled = other.Enabled;
+			InterfaceType = other.InterfaceType;
+			ModbusBitMask = other.ModbusBitMask;
+			ModbusRegisterAddress = other.ModbusRegisterAddress;
+			NumberInputs = other.NumberInputs;
+			NumberOutputs = other.NumberOutputs;
+			TcpPort = other.TcpPort;
+		}
+
+		/// <summary>
+		/// Gets the Vx alarm device for this model; the online/offline alarm goes to its own
+		/// element, the other alarms in their order.
+		/// </summary>
+		public VxEvents.AlarmDevice GetVxAlarmDevice()
+		{
+			return new VxEvents.AlarmDevice
+			{
+				DeviceType = DeviceType,
+				DeviceVendor = DeviceVendor,
+				DeviceName = DeviceName,
+				DeviceIP = DeviceIp,
+				InterfaceType = InterfaceType,
+				TcpPort = TcpPort,
+				Enabled = Enabled,
+				Die = Die,
+				NumberInputs = NumberInputs,
+				NumberOutputs = NumberOutputs,
+				StartInputs = StartInputs,
+				StartOutputs = StartOutputs,
+				StartHolding = StartHolding,
+				UnitId = UnitId,
+				ModbusBitMask = ModbusBitMask,
+				ModbusRegisterAddress = ModbusRegisterAddress,
+				PollFrequency = PollFrequency,
+				HeartbeatFrequency = HeartbeatFrequency,
+				HeartbeatGap = HeartbeatGap,
+				HeartbeatRecovery = HeartbeatRecovery,
+				alarms = Alarms.Where(alarm => !alarm.IsOfflineAlarm).Select(alarm => alarm.GetVxAlarm()).ToArray(),
+				OnlineOfflineAlarm = Alarms.FirstOrDefault(alarm => alarm.IsOfflineAlarm)?.GetVxAlarm()
+			};
 		}
 
 		/// <summary>

@@ -1,9 +1,8 @@
 using EventMonitorConfigTool.Converters;
-using EventMonitorConfigTool.ServiceComm;
 using EventMonitorConfigTool.Utils;
-using Dranetia.Phoenix.Common.Extensions.CollectionExtensions;
-using Dranetia.Phoenix.Common.Model;
-using Dranetia.Phoenix.Common.ViewModel;
+using Pelco.Phoenix.Common.Extensions.CollectionExtensions;
+using Pelco.Phoenix.Common.Model;
+using Pelco.Phoenix.Common.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -384,14 +383,14 @@ namespace EventMonitorConfigTool.Models
         {
             if (string.IsNullOrEmpty(type))
             {
-                return Dranetia.Phoenix.Common.Model.SituationType.All;
+                return Pelco.Phoenix.Common.Model.SituationType.All;
             }
 
             // Only the text before the first '/' is parsed, ignoring case. Example: "Motion/Zone1"
             // parses "Motion". Text that does not parse falls back to CustomSituation.
             if (!Enum.TryParse(type.Split('/')[0].Trim(), true, out SituationType serviceType))
             {
-                serviceType = Dranetia.Phoenix.Common.Model.SituationType.CustomSituation; //Use this if there is an issue or new situation type
+                serviceType = Pelco.Phoenix.Common.Model.SituationType.CustomSituation; //Use this if there is an issue or new situation type
             }
 
             return serviceType;

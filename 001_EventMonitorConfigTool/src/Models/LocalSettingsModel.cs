@@ -1,4 +1,4 @@
-using Dranetia.Phoenix.Common.ViewModel;
+using Pelco.Phoenix.Common.ViewModel;
 
 namespace EventMonitorConfigTool.Models
 {

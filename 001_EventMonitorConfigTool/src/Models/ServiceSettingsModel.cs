@@ -1,5 +1,5 @@
 using EventMonitorConfigTool.Utils;
-using Dranetia.Phoenix.Common.ViewModel;
+using Pelco.Phoenix.Common.ViewModel;
 using System;
 using System.Text;
 

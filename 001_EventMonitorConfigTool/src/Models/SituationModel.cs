@@ -1,9 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using EventMonitorConfigTool.ServiceComm;
 using EventMonitorConfigTool.Utils;
-using Dranetia.Phoenix.Common.Extensions;
-using Dranetia.Phoenix.Common.ViewModel;
+using Pelco.Phoenix.Common.Extensions;
+using Pelco.Phoenix.Common.ViewModel;
 using VxEvents;
 
 namespace EventMonitorConfigTool.Models

@@ -1,7 +1,7 @@
 using EventMonitorConfigTool.Utils;
-using Dranetia.Phoenix.Common.Extensions.CollectionExtensions;
-using Dranetia.Phoenix.Common.Interfaces;
-using Dranetia.Phoenix.Common.ViewModel;
+using Pelco.Phoenix.Common.Extensions.CollectionExtensions;
+using Pelco.Phoenix.Common.Interfaces;
+using Pelco.Phoenix.Common.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

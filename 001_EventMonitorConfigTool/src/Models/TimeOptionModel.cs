@@ -1,4 +1,4 @@
-using Dranetia.Phoenix.Common.Resources;
+using Pelco.Phoenix.Common.Resources;
 
 namespace EventMonitorConfigTool.Models
 {

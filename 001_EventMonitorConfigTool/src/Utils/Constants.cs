@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Pelco.Phoenix.Common.Model;
 
 namespace EventMonitorConfigTool.Utils
 {
@@ -15,5 +16,10 @@ namespace EventMonitorConfigTool.Utils
         public static readonly Regex ValidElement = new Regex(@"^([a-zA-Z0-9-_]+[.]{0,3})+(?<! [.]{3})$");
 
         public static readonly Regex NameQuotesRule = new Regex(@"[<>:""\\|?*]");
+
+        /// <summary>
+        /// The situation categories a list can be filtered by, by index; index 0 does not filter.
+        /// </summary>
+        public static readonly SituationType[] SituationTypesFiltering = { SituationType.All, SituationType.CustomSituation };
     }
 }

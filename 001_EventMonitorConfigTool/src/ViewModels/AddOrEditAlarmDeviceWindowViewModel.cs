@@ -4,7 +4,7 @@ using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
 using EventMonitorConfigTool.Windows;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Pelco.Phoenix.Common.Interfaces;
 using Pelco.Phoenix.Common.Services.ModalDialog;
 using Pelco.Phoenix.Common.ViewModel;

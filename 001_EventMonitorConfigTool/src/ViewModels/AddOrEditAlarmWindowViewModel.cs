@@ -5,7 +5,7 @@ using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Pelco.Phoenix.Common.Interfaces;
 using Pelco.Phoenix.Common.ViewModel;
 using VxSdkNet;
@@ -136,7 +136,7 @@ namespace EventMonitorConfigTool.ViewModels
             set { Set(ref _isOfflineAlarm, value); }
         }
 
-        public AlarmDeviceTypes DeviceType { get; set; }
+        public string DeviceType { get; set; }
 
         public PropertyModel SelectedDevice
         {

@@ -1,4 +1,4 @@
-using Dranetia.Phoenix.Common.ViewModel;
+using Pelco.Phoenix.Common.ViewModel;
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.Settings;
 using EventMonitorConfigTool.Services.VideoXpert;
@@ -6,11 +6,11 @@ using EventMonitorConfigTool.Utils;
 using EventMonitorConfigTool.Utils.Logging;
 using EventMonitorConfigTool.Windows;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
-using Dranetia.Phoenix.Common.Dialogs;
-using Dranetia.Phoenix.Common.Resources;
-using Dranetia.Phoenix.Common.Services.ModalDialog;
-using Dranetia.Phoenix.Common.Windows;
+using CommonServiceLocator;
+using Pelco.Phoenix.Common.Dialogs;
+using Pelco.Phoenix.Common.Resources;
+using Pelco.Phoenix.Common.Services.ModalDialog;
+using Pelco.Phoenix.Common.Windows;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -430,8 +430,8 @@ namespace EventMonitorConfigTool.ViewModels
 
                 DialogService.ShowModalDialog<DeleteOptionSelectionWindow>(vm);
 
-                // The dialog's Result of None means the user cancelled, so nothing is deleted.
-                if (vm.Result == DeviceDeleteOptions.None)
+                // The dialog's Result of Cancel means the user cancelled, so nothing is deleted.
+                if (vm.Result == DeviceDeleteOptions.Cancel)
                 {
                     return;
                 }
@@ -508,8 +508,8 @@ namespace EventMonitorConfigTool.ViewModels
                     SettingsService.SaveCustomSituations();
                 }
 
-                // The device is removed for every option except None, including options that
-                // delete no situations.
+                // The device is removed for every option except Cancel, including None, which
+                // deletes no situations.
                 SettingsService.AlarmConfig.AlarmDevices.Remove(SelectedAlarmDevice);
 
                 SettingsService.SaveAlarmConfiguration();
@@ -639,8 +639,8 @@ namespace EventMonitorConfigTool.ViewModels
             if (DialogService.ShowModalDialog<EditTimeFilterWindow>(vm, Application.Current.MainWindow) != false)
             {
                 // The time filter is updated in place instead of replaced, so the existing
-                // reference stays valid.
-                SelectedSituation.TimeFilter.Update(vm.TimeFilter);
+                // reference stays valid; the flag rebuilds the filter that is saved.
+                SelectedSituation.TimeFilter.Update(vm.TimeFilter, true);
                 NotifyPropertyChanged("SelectedTimeFilter");
 
                 SettingsService.SaveAlarmConfiguration();

@@ -1,7 +1,7 @@
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Windows;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Pelco.Phoenix.Common.ViewModel;
 using Pelco.Phoenix.Common.Services.ModalDialog;
 using Pelco.Phoenix.Common.Services.ModalDialog.Parameters;

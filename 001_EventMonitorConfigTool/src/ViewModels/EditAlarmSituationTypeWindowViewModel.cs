@@ -8,7 +8,7 @@ using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.Settings;
 using EventMonitorConfigTool.Utils;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Pelco.Phoenix.Common.Collections;
 using Pelco.Phoenix.Common.Interfaces;
 using Pelco.Phoenix.Common.ViewModel;

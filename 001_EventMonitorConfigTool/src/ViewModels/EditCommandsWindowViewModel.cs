@@ -9,9 +9,9 @@ using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
-using Dranetia.Phoenix.Common.Interfaces;
-using Dranetia.Phoenix.Common.ViewModel;
+using CommonServiceLocator;
+using Pelco.Phoenix.Common.Interfaces;
+using Pelco.Phoenix.Common.ViewModel;
 using VxSdkNet;
 
 namespace EventMonitorConfigTool.ViewModels

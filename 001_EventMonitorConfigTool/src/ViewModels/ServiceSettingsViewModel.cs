@@ -6,7 +6,7 @@ using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
 using EventMonitorConfigTool.Utils.Logging;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Pelco.Phoenix.Common.Components;
 using Pelco.Phoenix.Common.Dialogs;
 using Pelco.Phoenix.Common.ViewModel;
@@ -368,9 +368,8 @@ namespace EventMonitorConfigTool.ViewModels
 
       private async void ExecuteSaveDebugLevelCommand()
       {
-         // LogLevels is stored as its integer value, the reverse of the cast done in the
-         // constructor.
-         SettingsService.EventMonitorSettings.DebugLevel = (int)DebugLevel;
+         // The settings model holds the LogLevels; it is written to the file as its integer value.
+         SettingsService.EventMonitorSettings.DebugLevel = DebugLevel;
          await SettingsService.SaveSettings();
       }
 

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using EventMonitorConfigTool.Services.Settings;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils.Logging;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Pelco.Phoenix.Common.ViewModel;
 using VxSdkNet.Results;
 
@@ -115,21 +115,21 @@ namespace EventMonitorConfigTool.ViewModels
             IsLicenseExpired = false;
             VxLoginStatus = string.Empty;
 
-            if (result == Value.OK)
+            if (result == Value.Success)
                 return;
 
             // Check for License expiration and set the error message accordingly to make the status bar message a bit more informative.
-            if (result == Value.LicenseExpired)
+            if (result == Value.ClientLicenseExpired)
             {
                 IsLicenseExpired = true;
                 VxLoginStatus = "Failed to connect to VideoXpert system: License Expired";
             }
-            else if (result == Value.GraceLicenseExpired)
+            else if (result == Value.ClientLicenseGracePeriodDone)
             {
                 IsLicenseExpired = true;
                 VxLoginStatus = "Failed to connect to VideoXpert system: License Grace Period Expired";
             }
-            else if (result == Value.InGraceLicense)
+            else if (result == Value.ClientLicenseIsGrace)
             {
                 IsGracePeriodActive = true;
                 // The "u" format writes a universal sortable time, such as 2020-01-31 12:00:00Z.

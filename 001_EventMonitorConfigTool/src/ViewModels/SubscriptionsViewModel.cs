@@ -11,7 +11,7 @@ using EventMonitorConfigTool.Utils.Logging;
 using EventMonitorConfigTool.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Pelco.Phoenix.Common.Collections;
 using Pelco.Phoenix.Common.Dialogs;
 using Pelco.Phoenix.Common.Services.ModalDialog;

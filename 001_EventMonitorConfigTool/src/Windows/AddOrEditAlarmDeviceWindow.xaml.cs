@@ -1,6 +1,6 @@
 using System.Windows;
-using Dranetia.Phoenix.Common.Dialogs;
-using Dranetia.Phoenix.Common.Extensions;
+using Pelco.Phoenix.Common.Dialogs;
+using Pelco.Phoenix.Common.Extensions;
 
 namespace EventMonitorConfigTool.Windows
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using System.Collections.Generic;
+using System.Linq;
 using Advantech.Adam;
 using System.Net.Sockets;
 using System.Diagnostics;
@@ -610,6 +611,63 @@ namespace VxEventServer.AlarmDrivers
             {
                 _easyWrapper.Disconnect();
             }
+        }
+    }
+
+    /// <summary>
+    /// Polls an Advantech ADAM-6060 through A6060Wrapper: digital inputs and relay outputs.
+    /// </summary>
+    internal class A6060Driver : AlarmDriverBase, VxEventServer.Interfaces.IAlarmDeviceDriver
+    {
+        A6060Wrapper _wrapper = null;
+
+        public A6060Driver()
+        {
+            _supportedDevices.Add("adam-6060");
+        }
+
+        public override void SetConfiguration(VxEvents.AlarmDevice alarmDevice)
+        {
+            base.SetConfiguration(alarmDevice);
+            _wrapper = new A6060Wrapper(IpAddress, NumberOfInputs, NumberOfOutputs);
+        }
+        public bool SetOutputState(int output, int state)
+        {
+            return _wrapper != null && _wrapper.Trigger(output, Convert.ToBoolean(state));
+        }
+        public bool GetOutputState(int output, out int state)
+        {
+            return StateAt(GetOutputStates(), output, out state);
+        }
+
+        public List<int> GetOutputStates()
+        {
+            return ToStates(_wrapper?.GetOutputStatus());
+        }
+        public bool GetInputState(int input, out int state)
+        {
+            return StateAt(GetInputStates(), input, out state);
+        }
+
+        public List<int> GetInputStates()
+        {
+            return ToStates(_wrapper?.GetInputStatus());
+        }
+
+        private static List<int> ToStates(bool[] data)
+        {
+            return data == null ? null : data.Select(Convert.ToInt32).ToList();
+        }
+
+        private static bool StateAt(List<int> states, int index, out int state)
+        {
+            bool known = states != null && index < states.Count;
+            state = known ? states[index] : 0;
+            return known;
+        }
+
+        public void Shutdown()
+        {
         }
     }
 

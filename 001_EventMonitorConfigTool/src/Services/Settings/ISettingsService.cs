@@ -1,53 +1,50 @@
 using EventMonitorConfigTool.Models;
-using Microsoft.Practices.Unity;
-using Pelco.Phoenix.Common.ExternalEvents;
+using System;
 using System.Collections.ObjectModel;
-using Pelco.Phoenix.Common.Services.ModalDialog;
+using System.Threading.Tasks;
 
 namespace EventMonitorConfigTool.Services.Settings
 {
-	/// <summary>
-	/// Holds the alarm and custom situation configuration, the local settings and the save and load
-	/// operations for the tool.
-	/// </summary>
-	public interface ISettingsService
-	{
-		AlarmSettingsModel AlarmConfig { get; }
-		bool AppStateChanged { get; }
-		bool CustomSituationsChanged { get; }
-		AlarmNotificationSettingsModel CustomSituationDefaults { get; }
-		ObservableCollection<CustomSituationModel> CustomSituationList { get; }
-		UnitySettingsModel DefaultUnitySettings { get; set; }
-		UnitySettingsModel DifferentUnitySettings { get; set; }
-		int Frequency { get; set; }
-		bool FrequencyChanged { get; }
-		/// <summary>
-		/// Typed as AlarmDevice, not AlarmDeviceModel like the members that add, edit and remove
-		/// devices.
-		/// </summary>
-		AlarmDevice GenericDevice { get; }
-		LocalSettingsModel LocalSettings { get; }
-		IModalDialogService ModalDialogService { get; set; }
-		void AddAlarmDevice(AlarmDeviceModel newAlarmDevice);
-		void AddCustomSituation(CustomSituationModel newCustomSituation);
-		/// <summary>
-		/// The *Changed flags report unsaved changes for the parts of the configuration they name.
-		/// </summary>
-		bool DidConfigChange { get; }
-		void EditAlarmDevice(AlarmDeviceModel originalAlarmDevice, AlarmDeviceModel editedAlarmDevice);
-		void EditCustomSituation(CustomSituationModel originalCustomSituation, CustomSituationModel editedCustomSituation);
-		void GenerateAlarmConfig();
-		void GenerateCustomSituationList();
-		void LoadCachedSettings();
-		void LoadCustomSituationList();
-		void RemoveAlarmDevice(AlarmDeviceModel alarmDeviceToRemove);
-		void RemoveCustomSituation(CustomSituationModel customSituationToRemove);
-		void SaveAppSettings();
-		void SaveLocalSettings();
-		void SaveSitSettings();
-		void SaveState();
-		void Setup();
-        void LoadSettings();
-        void LoadGenericDeviceInternal();
-	}
+    /// <summary>
+    /// Holds the loaded configuration, saves each part separately, and controls the monitoring
+    /// service.
+    /// </summary>
+    public interface ISettingsService
+    {
+        AlarmConfigModel AlarmConfig { get; set; }
+        ObservableCollection<SituationModel> SubscriptionList { get; }
+        ServiceSettingsModel EventMonitorSettings { get; set; }
+        ObservableCollection<CustomSituationModel> CustomSituationList { get; }
+        LocalSettingsModel LocalSettings { get; set; }
+
+        string ServiceStatus { get; set; }
+        string ServiceVersion { get; set; }
+        string ToolVersion { get; set; }
+
+        /// <summary>
+        /// The Has flags record which configuration parts are present, separately from the models
+        /// themselves.
+        /// </summary>
+        bool HasVxEventMonitorServiceSettings { get; set; }
+        bool HasAlarmConfiguration { get; set; }
+        bool HasSubscriptions { get; set; }
+        bool HasCustomSituations { get; set; }
+
+        /// <summary>
+        /// Carries the new status text each time it changes.
+        /// </summary>
+        event EventHandler<string> ServiceStatusChanged;
+        event EventHandler ConfigFileUpdated;
+
+        Task StartService();
+        Task StopService();
+        Task SaveLocalSettings();
+        /// <summary>
+        /// The only save method that reports whether it succeeded.
+        /// </summary>
+        Task<bool> SaveSettings();
+        Task SaveSubscriptions();
+        Task SaveCustomSituations();
+        Task SaveAlarmConfiguration();
+    }
 }

@@ -40,7 +40,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
         /// </summary>
         void GetSituations();
         bool DeleteSituation(CustomSituationModel situation);
-        Task ConnectToVx(VxEventMonitorServiceSettingsModel eventMonitorSettings);
-        Task<bool> TestVxConnection(VxEventMonitorServiceSettingsModel eventMonitorSettings);
+        Task ConnectToVx(ServiceSettingsModel eventMonitorSettings);
+        Task<bool> TestVxConnection(ServiceSettingsModel eventMonitorSettings);
     }
 }

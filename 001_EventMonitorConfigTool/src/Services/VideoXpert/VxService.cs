@@ -111,7 +111,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
         /// Drops any current session and retry loop before starting a new login with the given
         /// settings.
         /// </summary>
-        public async Task ConnectToVx(VxEventMonitorServiceSettingsModel eventMonitorSettings)
+        public async Task ConnectToVx(ServiceSettingsModel eventMonitorSettings)
         {
             var loginFoereverTask = Task.Run(async () =>
             {
@@ -145,7 +145,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
         /// Logs in with a throwaway VXSystem and disposes it afterwards. It never touches _system,
         /// Info or the connection state, only the TestConnection* properties.
         /// </summary>
-        public async Task<bool> TestVxConnection(VxEventMonitorServiceSettingsModel eventMonitorSettings)
+        public async Task<bool> TestVxConnection(ServiceSettingsModel eventMonitorSettings)
         {
             VXSystem system = null;
             var canConnect = false;
@@ -179,13 +179,13 @@ namespace EventMonitorConfigTool.Services.VideoXpert
 
                     // GracePeriod counts as a successful login, and only then is an expiration
                     // time recorded.
-                    if (TestConnectionLoginResult != Value.Success && TestConnectionLoginResult != Value.GracePeriod)
+                    if (TestConnectionLoginResult != Value.Success && TestConnectionLoginResult != Value.ClientLicenseIsGrace)
                     {
                         Log.Error($"{TestConnectionLoginResult}: Unable to Login to VideoXpert");
                     }
                     else
                     {
-                        if (TestConnectionLoginResult == Value.GracePeriod)
+                        if (TestConnectionLoginResult == Value.ClientLicenseIsGrace)
                         {
                             TestConnectionGraceLicenseExpirationTime = system.GraceLicenseExpirationTime;
                         }
@@ -339,7 +339,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
                     LoginResult = await Run(() => system.Login(info.Username, info.Password), true);
                 }
 
-                if (LoginResult != Value.Success && LoginResult != Value.GracePeriod)
+                if (LoginResult != Value.Success && LoginResult != Value.ClientLicenseIsGrace)
                 {
                     Log.Error($"{LoginResult}: Unable to Login to VideoXpert");
                     system.Dispose();
@@ -350,7 +350,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
                 }
                 else
                 {
-                    if (LoginResult == Value.GracePeriod)
+                    if (LoginResult == Value.ClientLicenseIsGrace)
                     {
                         GraceLicenseExpirationTime = system.GraceLicenseExpirationTime;
                     }
