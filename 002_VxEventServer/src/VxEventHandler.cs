@@ -167,9 +167,17 @@ namespace VxEventServer
             vxSituation situation = alarm.Situations?.FirstOrDefault(s => (s.AlarmState != 0) == (alarmState != 0));
             if (situation == null)
                 return;
-            string generator = !string.IsNullOrEmpty(alarm.GeneratorDeviceId) ? alarm.GeneratorDeviceId : state.Device.DeviceName;
+            string generator = GeneratorOf(state, alarm);
             string sourceDevice = !string.IsNullOrEmpty(situation.SourceDeviceId) ? situation.SourceDeviceId : alarm.SourceDeviceId;
             HandleSituation(situation, ResolveDeviceId(sourceDevice), generator, properties);
+        }
+
+        /// <summary>
+        /// The device that raises an alarm: its GeneratorDeviceId, else the device's name.
+        /// </summary>
+        private static string GeneratorOf(DeviceState state, Alarm alarm)
+        {
+            return !string.IsNullOrEmpty(alarm.GeneratorDeviceId) ? alarm.GeneratorDeviceId : state.Device.DeviceName;
         }
 
         private void OnHaloMessage(HaloMessage message)
@@ -179,7 +187,7 @@ namespace VxEventServer
                 foreach (DeviceState state in _devices.Where(d => d.Driver is HaloDriver))
                 {
                     Alarm[] alarms = state.Device.alarms ?? new Alarm[0];
-                    List<Alarm> matching = alarms.Where(a => (!string.IsNullOrEmpty(a.GeneratorDeviceId) ? a.GeneratorDeviceId : state.Device.DeviceName) == message.DeviceIdentifier).ToList();
+                    List<Alarm> matching = alarms.Where(a => GeneratorOf(state, a) == message.DeviceIdentifier).ToList();
                     if (matching.Count == 0 && state.Device.DeviceName != message.DeviceIdentifier)
                         continue;
 
@@ -482,7 +490,7 @@ namespace VxEventServer
             }
             if (_system == null)
                 return false;
-            VxSdkNet.Monitor monitor = _system.Monitors.FirstOrDefault(m => m.Number == monitorNumber);
+            VxSdkNet.Monitor monitor = FindMonitor(monitorNumber);
             DataSource camera = _system.DataSources.FirstOrDefault(d => d.Number == cameraNumber);
             MonitorCell cell = monitor?.MonitorCells.FirstOrDefault(c => c.Index == cellNumber);
             switch (command.Name)
@@ -507,9 +515,14 @@ namespace VxEventServer
             return false;
         }
 
+        private VxSdkNet.Monitor FindMonitor(int monitorNumber)
+        {
+            return _system?.Monitors.FirstOrDefault(m => m.Number == monitorNumber);
+        }
+
         public bool SaveMonitorState(int monitorNumber)
         {
-            VxSdkNet.Monitor monitor = _system?.Monitors.FirstOrDefault(m => m.Number == monitorNumber);
+            VxSdkNet.Monitor monitor = FindMonitor(monitorNumber);
             if (monitor == null)
                 return false;
             lock (_lock)
@@ -521,13 +534,13 @@ namespace VxEventServer
 
         public bool RestoreMonitorState(int monitorNumber)
         {
-            VxSdkNet.Monitor monitor = _system?.Monitors.FirstOrDefault(m => m.Number == monitorNumber);
+            VxSdkNet.Monitor monitor = FindMonitor(monitorNumber);
             if (monitor == null || !_savedMonitors.TryGetValue(monitorNumber, out MonitorState saved))
                 return false;
             if (monitor.SetLayout(saved.Layout) != Value.Success)
                 return false;
             List<DataSource> dataSources = _system.DataSources;
-            foreach (MonitorCell cell in _system.Monitors.First(m => m.Number == monitorNumber).MonitorCells)
+            foreach (MonitorCell cell in monitor.MonitorCells)
             {
                 MonitorCell savedCell = saved.Cells.FirstOrDefault(c => c.Index == cell.Index);
                 DataSource camera = dataSources.FirstOrDefault(d => d.Id == savedCell?.DataSourceId);
