@@ -2,7 +2,7 @@
 # coils, discrete inputs and holding registers, addresses 0..65535 (0-based, as sent on the wire).
 # Usage: /usr/bin/python3 modbus_device.py [IP] [PORT]   (default 127.0.0.1 502)
 # Stdin lines (0-based addresses):
-#   co ADDR VALUE | di ADDR VALUE | hr ADDR VALUE   set a value
+#   co ADDR VALUE | di ADDR VALUE | hr ADDR VALUE   set a value, answered with ok once it is in place
 #   get co ADDR   | get di ADDR   | get hr ADDR     print the value (coils/inputs as 0/1)
 import asyncio
 import sys
@@ -27,6 +27,7 @@ def read_stdin(slave):
                 print(int(value), flush=True)
             elif len(parts) == 3:
                 slave.setValues(FC[parts[0]], int(parts[1]), [int(parts[2])])
+                print("ok", flush=True)
         except (KeyError, ValueError, IndexError) as exc:
             print("error", exc, flush=True)
 

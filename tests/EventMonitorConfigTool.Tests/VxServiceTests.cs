@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.VideoXpert;
+using EventMonitorConfigTool.Utils;
 using VxSdkNet;
 using VxSdkNet.Results;
 using Xunit;
@@ -23,6 +25,8 @@ namespace EventMonitorConfigTool.Tests
             Assert.Equal(Value.Success, system.CreateSituation(new NewSituation { Name = "Door Open", Type = "external/ems/door_open", ServiceType = "Device" }));
 
             var service = new VxService();
+            var listsLoaded = 0;
+            service.DeviceListUpdated += (sender, args) => Interlocked.Increment(ref listsLoaded);
             var settings = new ServiceSettingsModel { VxCoreAddress = "127.0.0.1", VxCorePort = 443, VxUsername = "admin", VxPassword = "admin" };
             Assert.False(await service.TestVxConnection(new ServiceSettingsModel { VxCoreAddress = "127.0.0.1", VxCorePort = 443, VxUsername = "admin", VxPassword = "wrong" }));
             Assert.Equal(Value.InvalidCredentials, service.TestConnectionLoginResult);
@@ -30,6 +34,8 @@ namespace EventMonitorConfigTool.Tests
 
             Assert.True(service.IsLoggedIn);
             Assert.Equal(Value.Success, service.LoginResult);
+            // the lists are loaded after IsLoggedIn holds, situations first, each other list announced
+            Assert.True(await new Func<bool>(() => listsLoaded == 6).WaitForTruth(TimeSpan.FromSeconds(60)));
             Assert.Equal(2, service.AllDevices.Count);
             var situation = Assert.Single(service.AllSituations);
             Assert.Equal("Door Open", situation.Name);

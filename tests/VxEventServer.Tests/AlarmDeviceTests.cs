@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Threading;
 using VxEvents;
 using VxEventServer.AlarmDrivers;
@@ -115,15 +116,17 @@ namespace VxEventServer.Tests
         [Fact]
         public void HaloDeviceSilentPastItsHeartbeatIsOfflineUntilTheNextHeartbeat()
         {
-            AlarmDevice halo = new AlarmDevice { DeviceType = "halo", DeviceName = "lobby", HeartbeatFrequency = "1", HeartbeatGap = "2" };
+            AlarmDevice halo = new AlarmDevice { DeviceType = "halo", DeviceName = "lobby", HeartbeatFrequency = "1", HeartbeatGap = "3" };
             AlarmConfiguration configuration = Devices(halo);
             configuration.HaloListenIp = "127.0.0.1";
             configuration.HaloListenPort = "15602";
+            Stopwatch silence = Stopwatch.StartNew();
             using (VxEventHandler handler = new VxEventHandler(null, Settings(), configuration, null))
             {
-                Thread.Sleep(1000);
                 Assert.Contains("online", handler.GetAlarmDeviceOffLineStatus());
                 Assert.True(TestSupport.WaitFor(() => handler.GetAlarmDeviceOffLineStatus().Contains("OFFLINE")));
+                // three silent periods, not one
+                Assert.True(silence.ElapsedMilliseconds >= 3000, silence.ElapsedMilliseconds + " ms");
                 TestSupport.SendHalo(15602, "heartbeat|lobby");
                 Assert.True(TestSupport.WaitFor(() => !handler.GetAlarmDeviceOffLineStatus().Contains("OFFLINE")));
             }

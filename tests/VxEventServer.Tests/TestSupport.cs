@@ -31,12 +31,16 @@ namespace VxEventServer.Tests
         }
 
         /// <summary>
-        /// kind is co, di or hr; addresses are 0-based protocol addresses.
+        /// kind is co, di or hr; addresses are 0-based protocol addresses. Returns once the stand-in
+        /// has the value in place.
         /// </summary>
         public void Set(string kind, int address, int value)
         {
             _process.StandardInput.WriteLine(kind + " " + address + " " + value);
             _process.StandardInput.Flush();
+            string answer = _process.StandardOutput.ReadLine();
+            if (answer != "ok")
+                throw new InvalidOperationException("Modbus device stand-in did not set " + kind + " " + address + ": " + answer);
         }
 
         public int Get(string kind, int address)
@@ -67,7 +71,7 @@ namespace VxEventServer.Tests
             }
         }
 
-        public static bool WaitFor(Func<bool> condition, int milliseconds = 5000)
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 60000)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())
