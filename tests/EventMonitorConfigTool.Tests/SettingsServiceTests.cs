@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using EventMonitorConfigTool.Models;
@@ -28,8 +30,9 @@ namespace EventMonitorConfigTool.Tests
             var folder = TestSupport.NewFolder();
             var service = new SettingsService(folder, Path.Combine(folder, "LocalSettings.xml"));
             service.Load();
-            var updates = 0;
-            service.ConfigFileUpdated += (sender, args) => updates++;
+            // how many files the service has when each update is raised: the saved one counts already
+            var filesAtUpdate = new List<int>();
+            service.ConfigFileUpdated += (sender, args) => filesAtUpdate.Add(new[] { service.HasVxEventMonitorServiceSettings, service.HasAlarmConfiguration, service.HasCustomSituations, service.HasSubscriptions }.Count(has => has));
 
             service.EventMonitorSettings = new ServiceSettingsModel { VxCoreAddress = "127.0.0.1", VxCorePort = 443, VxUsername = "admin", VxPassword = "secret", DebugLevel = LogLevels.Debug };
             var device = new AlarmDeviceModel { DeviceType = "maxibus", DeviceName = "Front Door", DeviceIp = "127.0.0.2", NumberInputs = "1", Enabled = true };
@@ -47,7 +50,7 @@ namespace EventMonitorConfigTool.Tests
             await service.SaveAlarmConfiguration();
             await service.SaveCustomSituations();
             await service.SaveSubscriptions();
-            Assert.Equal(4, updates);
+            Assert.Equal(new[] { 1, 2, 3, 4 }, filesAtUpdate);
 
             var settings = LoadAsService<VxEventMonitorServiceSettings>(folder, "VxEventMonitorServiceSettings.xml");
             Assert.Equal("secret", settings.GetPassword());

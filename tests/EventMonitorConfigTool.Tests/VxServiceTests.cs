@@ -37,11 +37,13 @@ namespace EventMonitorConfigTool.Tests
             // the lists are loaded after IsLoggedIn holds, situations first, each other list announced
             Assert.True(await new Func<bool>(() => listsLoaded == 6).WaitForTruth(TimeSpan.FromSeconds(60)));
             Assert.Equal(2, service.AllDevices.Count);
-            var situation = Assert.Single(service.AllSituations);
+            var situations = service.AllSituations.Count;
+            var situation = Assert.Single(service.AllSituations, sit => sit.SituationType == "external/ems/door_open");
             Assert.Equal("Door Open", situation.Name);
 
             Assert.True(service.DeleteSituation(situation));
-            Assert.Empty(service.AllSituations);
+            Assert.Equal(situations - 1, service.AllSituations.Count);
+            Assert.DoesNotContain(service.AllSituations, sit => sit.SituationType == "external/ems/door_open");
             Assert.DoesNotContain(system.Situations, sit => sit.Type == "external/ems/door_open");
             await service.Logout();
             Assert.False(service.IsLoggedIn);

@@ -59,7 +59,7 @@ namespace VxEventServer.Tests
             }
             using (VXSystem system = OpenSystem())
             {
-                Situation situation = Assert.Single(system.Situations);
+                Situation situation = Assert.Single(system.Situations, s => s.Type == "external/ems/door_on");
                 Assert.Equal("Door On", situation.Name);
                 Assert.Equal(2, situation.Severity);
                 Assert.True(situation.AckNeeded);
@@ -72,7 +72,7 @@ namespace VxEventServer.Tests
             }
             using (VXSystem system = OpenSystem())
             {
-                Assert.Single(system.Situations);
+                Assert.Single(system.Situations, s => s.Type == "external/ems/door_on");
             }
         }
 

@@ -3,7 +3,7 @@ using EventMonitorConfigTool.Services.Settings;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
 using EventMonitorConfigTool.Windows;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Interfaces;
 using Pelco.Phoenix.Common.Services.ModalDialog;

@@ -4,7 +4,7 @@ using System.Windows;
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Interfaces;
 using Pelco.Phoenix.Common.ViewModel;

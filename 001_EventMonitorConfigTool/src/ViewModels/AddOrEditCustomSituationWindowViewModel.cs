@@ -3,7 +3,7 @@ using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.Settings;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Extensions.CollectionExtensions;
 using Pelco.Phoenix.Common.Interfaces;

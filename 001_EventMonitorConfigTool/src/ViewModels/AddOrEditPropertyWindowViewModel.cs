@@ -1,5 +1,5 @@
 using EventMonitorConfigTool.Models;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Pelco.Phoenix.Common.Interfaces;
 using Pelco.Phoenix.Common.ViewModel;
 

@@ -5,7 +5,7 @@ using System.Windows.Data;
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Collections;
 using Pelco.Phoenix.Common.Interfaces;

@@ -5,7 +5,7 @@ using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
 using EventMonitorConfigTool.Utils.Logging;
 using EventMonitorConfigTool.Windows;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Dialogs;
 using Pelco.Phoenix.Common.Resources;
@@ -322,7 +322,7 @@ namespace EventMonitorConfigTool.ViewModels
                     SettingsService.SaveCustomSituations();
                 }
 
-                SettingsService.AlarmConfig.AlarmDevices.Add(new AlarmDeviceModel(vm.AlarmDevice));
+                SettingsService.AlarmConfig.AlarmDevices.Add(new AlarmDeviceModel(vm.AlarmDevice, true));
                 SettingsService.SaveAlarmConfiguration();
 
                 // Re-reads the server's situations after the add, so later lookups see the current

@@ -1,6 +1,6 @@
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Windows;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.ViewModel;
 using Pelco.Phoenix.Common.Services.ModalDialog;

@@ -5,7 +5,7 @@ using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
 using EventMonitorConfigTool.Utils.Logging;
 using EventMonitorConfigTool.Windows;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Dialogs;
 using Pelco.Phoenix.Common.Resources;

@@ -1,4 +1,4 @@
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Pelco.Phoenix.Common.Interfaces;
 using Pelco.Phoenix.Common.ViewModel;
 

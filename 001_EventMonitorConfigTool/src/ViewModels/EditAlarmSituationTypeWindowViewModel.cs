@@ -7,7 +7,7 @@ using System.Windows.Input;
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.Settings;
 using EventMonitorConfigTool.Utils;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Collections;
 using Pelco.Phoenix.Common.Interfaces;

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Interfaces;
 using Pelco.Phoenix.Common.ViewModel;

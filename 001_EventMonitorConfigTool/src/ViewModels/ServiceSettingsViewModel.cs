@@ -5,7 +5,7 @@ using EventMonitorConfigTool.Services.Settings;
 using EventMonitorConfigTool.Services.VideoXpert;
 using EventMonitorConfigTool.Utils;
 using EventMonitorConfigTool.Utils.Logging;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Components;
 using Pelco.Phoenix.Common.Dialogs;

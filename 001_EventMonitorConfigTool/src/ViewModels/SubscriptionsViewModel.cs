@@ -10,7 +10,7 @@ using EventMonitorConfigTool.Utils;
 using EventMonitorConfigTool.Utils.Logging;
 using EventMonitorConfigTool.Windows;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using CommonServiceLocator;
 using Pelco.Phoenix.Common.Collections;
 using Pelco.Phoenix.Common.Dialogs;

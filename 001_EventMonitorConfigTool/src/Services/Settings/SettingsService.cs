@@ -116,28 +116,27 @@ namespace EventMonitorConfigTool.Services.Settings
 
         public Task<bool> SaveSettings()
         {
-            var saved = Write(ServiceSettingsFileName, EventMonitorSettings.GetVxEventMonitorServiceSettings());
-            HasVxEventMonitorServiceSettings |= saved;
+            var saved = Write(ServiceSettingsFileName, EventMonitorSettings.GetVxEventMonitorServiceSettings(), () => HasVxEventMonitorServiceSettings = true);
             return Task.FromResult(saved);
         }
 
         public Task SaveSubscriptions()
         {
             var subscriptions = new Subscriptions { subscriptions = SubscriptionList.Select(subscription => subscription.GetVxSituation()).ToArray() };
-            HasSubscriptions |= Write(SubscriptionsFileName, subscriptions);
+            Write(SubscriptionsFileName, subscriptions, () => HasSubscriptions = true);
             return Task.CompletedTask;
         }
 
         public Task SaveCustomSituations()
         {
             var customSituations = new CustomSituations { customSituations = CustomSituationList.Select(situation => situation.GetVxCustomSituation()).ToArray() };
-            HasCustomSituations |= Write(CustomSituationsFileName, customSituations);
+            Write(CustomSituationsFileName, customSituations, () => HasCustomSituations = true);
             return Task.CompletedTask;
         }
 
         public Task SaveAlarmConfiguration()
         {
-            HasAlarmConfiguration |= Write(AlarmConfigurationFileName, AlarmConfig.GetVxAlarmConfiguration());
+            Write(AlarmConfigurationFileName, AlarmConfig.GetVxAlarmConfiguration(), () => HasAlarmConfiguration = true);
             return Task.CompletedTask;
         }
 
@@ -156,7 +155,8 @@ namespace EventMonitorConfigTool.Services.Settings
         }
 
         /// <summary>
-        /// Starts the service, or restarts it when it is running, and waits until it runs.
+        /// Starts the service, or restarts it when it is running, and waits until it runs; the
+        /// statuses it passes through are reported too.
         /// </summary>
         public Task StartService()
         {
@@ -168,9 +168,11 @@ namespace EventMonitorConfigTool.Services.Settings
                     {
                         controller.Stop();
                         controller.WaitForStatus(ServiceControllerStatus.Stopped, ServiceTimeout);
+                        UpdateServiceStatus();
                     }
 
                     controller.Start();
+                    UpdateServiceStatus();
                     controller.WaitForStatus(ServiceControllerStatus.Running, ServiceTimeout);
                 }
                 UpdateServiceStatus();
@@ -273,9 +275,10 @@ namespace EventMonitorConfigTool.Services.Settings
         }
 
         /// <summary>
-        /// Writes one configuration file and raises ConfigFileUpdated; false when it fails.
+        /// Writes one configuration file, marks it present with written and then raises
+        /// ConfigFileUpdated; false when it fails.
         /// </summary>
-        private bool Write<T>(string fileName, T data)
+        private bool Write<T>(string fileName, T data, Action written)
         {
             var path = Path.Combine(_serviceFolder, fileName);
             try
@@ -288,6 +291,7 @@ namespace EventMonitorConfigTool.Services.Settings
                 return false;
             }
 
+            written();
             ConfigFileUpdated?.Invoke(this, EventArgs.Empty);
             return true;
         }
