@@ -82,14 +82,13 @@ namespace VxEventServer
             if (_settings == null)
                 _settings = GetVxEventMonitorServiceSettings(GetFullPath(defaultVxEventMonitorServiceSettingsFileName));
 
-            // If the default settings file also fails to load, _settings is still null here and
-            // this call throws.
+            if (_settings == null)
+                throw new FileNotFoundException("Neither " + VxEventMonitorServiceSettingsFileName + " nor " + defaultVxEventMonitorServiceSettingsFileName + " could be loaded from " + GetCurrentPath());
             if (_settings.IsChanged())
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(VxEventMonitorServiceSettings));
-                // This relative path resolves against the process working directory, not the
-                // program folder that GetFullPath uses, so the two can point at different files.
-                StreamWriter write = new StreamWriter(VxEventMonitorServiceSettingsFileName);
+                // Written where it is read from, the program folder.
+                StreamWriter write = new StreamWriter(GetFullPath(VxEventMonitorServiceSettingsFileName));
                 serializer.Serialize(write, _settings);
                 write.Close();
 
@@ -121,10 +120,10 @@ namespace VxEventServer
             try
             {
                 XmlSerializer deserializer = new XmlSerializer(typeof(CustomSituations));
-                System.IO.Stream reader = System.IO.File.OpenRead(path);
-
-                custSituations = (CustomSituations)deserializer.Deserialize(reader);
-                reader.Close();
+                using (System.IO.Stream reader = System.IO.File.OpenRead(path))
+                {
+                    custSituations = (CustomSituations)deserializer.Deserialize(reader);
+                }
             }
             catch (Exception e)
             {
@@ -141,9 +140,10 @@ namespace VxEventServer
             try
             {
                 XmlSerializer deserializer = new XmlSerializer(typeof(VxEventMonitorServiceSettings));
-                System.IO.Stream reader = System.IO.File.OpenRead(path);
-                serviceSettings = (VxEventMonitorServiceSettings)deserializer.Deserialize(reader);
-                reader.Close();
+                using (System.IO.Stream reader = System.IO.File.OpenRead(path))
+                {
+                    serviceSettings = (VxEventMonitorServiceSettings)deserializer.Deserialize(reader);
+                }
             }
             catch (Exception e)
             {
@@ -160,10 +160,10 @@ namespace VxEventServer
             try
             {
                 XmlSerializer deserializer = new XmlSerializer(typeof(AlarmConfiguration));
-                System.IO.Stream reader = System.IO.File.OpenRead(path);
-
-                alarmConfig = (AlarmConfiguration)deserializer.Deserialize(reader);
-                reader.Close();
+                using (System.IO.Stream reader = System.IO.File.OpenRead(path))
+                {
+                    alarmConfig = (AlarmConfiguration)deserializer.Deserialize(reader);
+                }
             }
             catch (Exception e)
             {
@@ -180,10 +180,10 @@ namespace VxEventServer
 
             {
                 XmlSerializer deserializer = new XmlSerializer(typeof(Subscriptions));
-                System.IO.Stream reader = System.IO.File.OpenRead(path);
-
-                subscriptions = (Subscriptions)deserializer.Deserialize(reader);
-                reader.Close();
+                using (System.IO.Stream reader = System.IO.File.OpenRead(path))
+                {
+                    subscriptions = (Subscriptions)deserializer.Deserialize(reader);
+                }
             }
             catch (Exception e)
             {

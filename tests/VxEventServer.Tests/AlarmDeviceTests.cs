@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using VxEvents;
 using VxEventServer.AlarmDrivers;
@@ -155,22 +157,51 @@ namespace VxEventServer.Tests
         }
 
         [Fact]
+        public void HaloListenerClosesEachConnectionAndDropsASilentPeer()
+        {
+            List<HaloMessage> received = new List<HaloMessage>();
+            HaloListener listener = new HaloListener("127.0.0.1", 15604, m => { lock (received) received.Add(m); });
+            TcpClient silent = null;
+            try
+            {
+                Assert.True(TestSupport.WaitFor(() => { try { silent = new TcpClient("127.0.0.1", 15604); return true; } catch { return false; } }));
+                using (TcpClient sensor = new TcpClient("127.0.0.1", 15604))
+                {
+                    byte[] data = Encoding.ASCII.GetBytes("heartbeat|lobby");
+                    sensor.GetStream().Write(data, 0, data.Length);
+                    sensor.Client.Shutdown(SocketShutdown.Send);
+                    sensor.ReceiveTimeout = 60000;
+                    // the listener closes the connection once it has passed the message on
+                    Assert.Equal(0, sensor.GetStream().Read(data, 0, data.Length));
+                }
+                lock (received)
+                    Assert.Equal("lobby", Assert.Single(received).DeviceIdentifier);
+            }
+            finally
+            {
+                silent?.Close();
+                listener.StopListening();
+            }
+        }
+
+        [Fact]
         public void MaxibusMasksAndRegisterBlocks()
         {
-            AlarmDevice panel = new AlarmDevice { DeviceType = "maxibus", DeviceIP = "127.0.0.5", NumberInputs = "3", StartHolding = "0x9066", UnitId = "48", alarms = new[] { new Alarm { BitMask = "0x81" }, new Alarm { BitMask = "1" }, new Alarm() } };
+            AlarmDevice panel = new AlarmDevice { DeviceType = "maxibus", DeviceIP = "127.0.0.5", NumberInputs = "3", StartHolding = "0x9066", UnitId = "48", alarms = new[] { new Alarm { BitMask = "0x81" }, new Alarm { BitMask = "1" }, new Alarm { RegisterAddress = "0x64" } } };
             MaxibusDriver driver = new MaxibusDriver();
             driver.SetConfiguration(panel);
             Assert.Equal(36966, driver.StartHolding);
             Assert.Equal(new byte[] { 0x81, 1, 0x80 }, driver.BitMasks);
-            Assert.Equal(new[] { -1, -1, -1 }, driver.RegisterAddresses);
+            Assert.Equal(new[] { -1, -1, 100 }, driver.RegisterAddresses);
             using (ModbusDevice device = new ModbusDevice("127.0.0.5"))
             {
                 device.Set("hr", 36966, 0x80);      // mask 0x81 needs both bits
+                device.Set("hr", 36967, 0xFF);      // second register of block 0 is not read
                 device.Set("hr", 36972, 0x01);      // mask 1
-                device.Set("hr", 36979, 0xFF);      // second register of block 2 is not read
+                device.Set("hr", 36978, 0x80);      // input 2 reads its own register, 100
                 Assert.Equal(new List<int> { 0, 1, 0 }, driver.GetInputStates());
                 device.Set("hr", 36966, 0x81);
-                device.Set("hr", 36978, 0x80);
+                device.Set("hr", 100, 0x80);
                 Assert.Equal(new List<int> { 1, 1, 1 }, driver.GetInputStates());
                 Assert.True(driver.GetInputState(2, out int state));
                 Assert.Equal(1, state);

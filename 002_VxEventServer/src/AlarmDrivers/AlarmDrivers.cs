@@ -145,14 +145,14 @@ namespace VxEventServer.AlarmDrivers
 
         /// <summary>
         /// channelIdx is added to DoStart, so the coil written is DoStart+channelIdx; with DoStart
-        /// 17, channel 0 writes coil 17. channelIdx may equal _outputChannels, which is one past
-        /// the channels read by GetOutputStatus.
+        /// 17, channel 0 writes coil 17. channelIdx must be below _outputChannels, the channels
+        /// read by GetOutputStatus.
         /// </summary>
         public virtual bool Trigger(int channelIdx, bool enableRelay)
         {
             bool connectSuccess = false;
             // Trigger New DO
-            if (_outputChannels > 0 && channelIdx <= _outputChannels)
+            if (_outputChannels > 0 && channelIdx < _outputChannels)
             {
                 ModbusClient connection = GetConnection();
                 if (connection != null && _modbusClient.Connected)
@@ -241,7 +241,7 @@ namespace VxEventServer.AlarmDrivers
         {
             bool connectSuccess = false;
             // Trigger New DO
-            if (_outputChannels > 0 && channelIdx <= _outputChannels)
+            if (_outputChannels > 0 && channelIdx < _outputChannels)
             {
                 using (A6060Connection connection = new A6060Connection(_ipAddress))
                 {
@@ -539,16 +539,19 @@ namespace VxEventServer.AlarmDrivers
             if (_easyWrapper != null)
             {
                 // Each input takes six holding registers starting at _startHolding; input 2 reads
-                // register 36966+12=36978. Returns true only when bit 0x80 is set, so an inactive
-                // input also returns false.
+                // register 36966+12=36978, unless its alarm has a register of its own. Its mask is
+                // tested as in GetInputStates; returns false only when the read fails.
                 int inReg = _startHolding + (input*6);
+                if (RegisterAddresses.Count > input && RegisterAddresses[input] != -1)
+                    inReg = RegisterAddresses[input];
+                byte mask = BitMasks.Count > input ? BitMasks[input] : (byte)0x80;
                 int[] regs = _easyWrapper.GetHoldingRegisters( inReg, 1);
                 if (regs != null && regs.Length > 0)
                 {
-                    if ((regs[0] & 0x80) == 0x80)
+                    result = true;
+                    if ((regs[0] & mask) == mask)
                     {
                         state = 1;
-                        result = true;
                     }
                 }
             }
@@ -579,20 +582,22 @@ namespace VxEventServer.AlarmDrivers
                         {
                             mask = BitMasks[alarmIdx];
                         }
-                        int addr = 0;
+                        int value = regs[idx];
                         bool hasSpecialAddress = (RegisterAddresses.Count > alarmIdx && RegisterAddresses[alarmIdx] != -1);
 
                         if (hasSpecialAddress)
                         {
-                            // The special register is read, but its value is stored in addr and
-                            // never used afterward.
+                            // An alarm with a register of its own is read from that register
+                            // instead of the first register of its block.
                             int[] specialRegs = _easyWrapper.GetHoldingRegisters(RegisterAddresses[alarmIdx], 1);
-                            addr = specialRegs[0];
+                            if (specialRegs == null || specialRegs.Length == 0)
+                                return null;
+                            value = specialRegs[0];
                         }
 
                         // All bits of the mask must be set, so a multi-bit mask such as 0x81 needs
                         // both bits to count as active.
-                        if ((regs[idx] & mask) == mask)
+                        if ((value & mask) == mask)
                         {
                             state = 1;
                         }

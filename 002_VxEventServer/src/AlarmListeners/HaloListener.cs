@@ -62,6 +62,10 @@ namespace VxEventServer.AlarmListeners
         private volatile bool _stopListening = false;
 
         private const int MaxMessageSize = 1024;
+        /// <summary>
+        /// A peer that sends nothing for this long is dropped, so it cannot hold the listen loop.
+        /// </summary>
+        private const int ReadTimeoutMilliseconds = 5000;
 
         private int _listenPort;
         private string _listenIp;
@@ -87,7 +91,7 @@ namespace VxEventServer.AlarmListeners
         {
             _stopListening = true;
             // Blocks the caller until the listen loop sees _stopListening, which can take up to
-            // one 20 ms poll or one 5 s retry sleep.
+            // one 20 ms poll, one 5 s retry sleep or one read timeout.
             Task.Run(async () => { await _listenerTask; }).Wait();
             _listenerTask = null;
             if (_alarmHandlerThread != null)
@@ -177,6 +181,7 @@ namespace VxEventServer.AlarmListeners
                         {
                             byte[] cmdBuffer = new byte[MaxMessageSize];
                             NetworkStream stream = tcpClient.GetStream();
+                            stream.ReadTimeout = ReadTimeoutMilliseconds;
                             string request = string.Empty;
 
                             try
@@ -247,8 +252,8 @@ namespace VxEventServer.AlarmListeners
                         {
                             Trace.WriteLine("TCP Client is null, failed to read TCP");
                         }
-                        // A processed client is not closed here and is only dropped, so its socket
-                        // stays open until the GC finalizes it.
+                        // A processed client is closed too; the message ended with the connection.
+                        tcpClient?.Close();
                         tcpClient = null;
                     }
                     else
@@ -276,7 +281,8 @@ namespace VxEventServer.AlarmListeners
 
         /// <summary>
         /// Reads one byte at a time until the peer closes the stream or 1024 bytes arrive, so a
-        /// message ends with the connection, not with a delimiter.
+        /// message ends with the connection, not with a delimiter. A peer silent past the read
+        /// timeout gives an empty string.
         /// </summary>
         private String ReadData(byte[] cmdBuffer, System.IO.Stream stream)
         {
