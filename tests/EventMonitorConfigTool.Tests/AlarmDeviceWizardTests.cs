@@ -1,4 +1,5 @@
 using System.Linq;
+using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.ViewModels;
 using Xunit;
 
@@ -38,6 +39,25 @@ namespace EventMonitorConfigTool.Tests
             Assert.Equal(6, wizard.CustomSituationList.Count);
             var situation = wizard.CustomSituationList.Single(sit => sit.SituationType == "external/ems/frontdoor_input2_on");
             Assert.Equal("FrontDoor-Input2-On", situation.Name);
+        }
+
+        [Fact]
+        public void DevicePageRejectsATrailingSeparatorAndAnEditedDeviceWithoutAName()
+        {
+            var settings = TestSupport.UseServices();
+            settings.AlarmConfig.AlarmDevices.Add(new AlarmDeviceModel { DeviceName = "BackDoor", DeviceIp = "127.0.0.3" });
+            var wizard = new AddOrEditAlarmDeviceWindowViewModel();
+            wizard.DeviceName = "FrontDoor.";
+            wizard.DeviceIp = "127.0.0.2";
+            wizard.NextCommand.Execute(null);
+            Assert.Equal("Disallowed characters included.", wizard.NameErrorText);
+            Assert.Equal(0, wizard.DialogIndex);
+
+            var edit = new AddOrEditAlarmDeviceWindowViewModel(new AlarmDeviceModel { DeviceIp = "127.0.0.4" });
+            var window = new TestWindow();
+            edit.SaveCommand.Execute(window);
+            Assert.Equal("The device name can not be empty.", edit.NameErrorText);
+            Assert.False(window.IsClosed);
         }
     }
 }

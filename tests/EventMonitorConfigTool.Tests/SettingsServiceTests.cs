@@ -6,6 +6,7 @@ using System.Xml.Serialization;
 using EventMonitorConfigTool.Models;
 using EventMonitorConfigTool.Services.Settings;
 using EventMonitorConfigTool.Utils;
+using EventMonitorConfigTool.ViewModels;
 using VxEvents;
 using Xunit;
 
@@ -89,6 +90,14 @@ namespace EventMonitorConfigTool.Tests
             var reloaded = new SettingsService(folder, localFile);
             reloaded.Load();
             Assert.Equal("doors", reloaded.LocalSettings.DefaultSituationPrefix);
+        }
+
+        [Fact]
+        public void SettingsScreenShowsAStoredAddressWithoutAUserName()
+        {
+            var settings = TestSupport.UseServices();
+            settings.EventMonitorSettings = new ServiceSettingsModel { VxCoreAddress = "127.0.0.1", VxCorePort = 443 };
+            Assert.Equal("127.0.0.1", new ServiceSettingsViewModel().VxCoreAddress);
         }
     }
 }

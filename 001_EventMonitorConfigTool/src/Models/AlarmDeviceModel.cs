@@ -469,7 +469,7 @@ namespace EventMonitorConfigTool.Models
 				{
 					case "i-87063W":
 						return "I-87063W";
-					case "I-87055W":
+					case "i-87055W":
 						return "I-87055W";
 				}
 			}

@@ -98,11 +98,11 @@ namespace EventMonitorConfigTool.Models
                 AlarmState = AlarmState,
                 Type = Type.HasValue() ? Type : null,
                 SourceDeviceId = SourceDeviceId.HasValue() ? SourceDeviceId : null,
-                ValidTimeFilter = TimeFilter.TimeFilter,
+                ValidTimeFilter = TimeFilter.Clone().TimeFilter,
             };
 
-            // The filter object is shared with TimeFilterModel, so clearing its parts here also
-            // changes the model's own filter.
+            // The filter is a copy of the model's, so clearing its parts here leaves the model's
+            // own filter as it is.
             if (vxSituation.ValidTimeFilter != null)
             {
                 if (!TimeFilter.AreDaysEnabled)

@@ -11,9 +11,9 @@ namespace EventMonitorConfigTool.Utils
     {
         public static readonly Regex ValidIpPattern = new Regex(@"^((25[0-5]|(2[0-4]|1\d|[1-9]|)\d)(\.(?!$)|$)){4}$");
 
-        public static readonly Regex ValidNamePattern = new Regex(@"^(?<el>[a-zA-Z0-9-_]+[./]?)+(?<! [./])$");
+        public static readonly Regex ValidNamePattern = new Regex(@"^(?<el>[a-zA-Z0-9-_]+[./]?)+(?<![./])$");
 
-        public static readonly Regex ValidElement = new Regex(@"^([a-zA-Z0-9-_]+[.]{0,3})+(?<! [.]{3})$");
+        public static readonly Regex ValidElement = new Regex(@"^([a-zA-Z0-9-_]+[.]{0,3})+(?<![.]{3})$");
 
         public static readonly Regex NameQuotesRule = new Regex(@"[<>:""\\|?*]");
 

@@ -289,9 +289,8 @@ namespace EventMonitorConfigTool.ViewModels
 				Owner = Application.Current.MainWindow
 			};
 
-			// Parsed as !(result) == true, so this returns when the dialog result is false or
-			// null.
-			if (!DialogService.ShowModalDialog(editCommandsWindow) == true)
+			// Returns unless the dialog was confirmed; a null result counts as not confirmed.
+			if (DialogService.ShowModalDialog(editCommandsWindow) != true)
 			{
 				return;
 			}
@@ -789,10 +788,10 @@ namespace EventMonitorConfigTool.ViewModels
 				}
 
 				// Names are compared ignoring case, and the device's original name is excluded so
-				// that editing it does not flag itself. Throws if DeviceName is null.
+				// that editing it does not flag itself.
 				if (SettingsService.AlarmConfig.AlarmDevices
 					.Where(dev => dev.DeviceName?.ToLowerInvariant() != _originalDeviceName?.ToLowerInvariant())
-					.Any(dev => dev.DeviceName?.ToLowerInvariant() == DeviceName.ToLowerInvariant()))
+					.Any(dev => dev.DeviceName?.ToLowerInvariant() == DeviceName?.ToLowerInvariant()))
 				{
 					NameErrorText = "This device name is already in use.";
 				}

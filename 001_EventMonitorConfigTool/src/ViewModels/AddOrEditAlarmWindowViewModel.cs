@@ -32,6 +32,7 @@ namespace EventMonitorConfigTool.ViewModels
         private string _alarmName;
         private int _alarmNumber;
         private int _originalAlarmNumber;
+        private int _numberBeforeOffline;
         private string _nameErrorText;
         private string _numberErrorText;
 
@@ -156,12 +157,12 @@ namespace EventMonitorConfigTool.ViewModels
             // Any routed event other than Checked is handled as an uncheck.
             if (args.RoutedEvent.Name == "Checked")
             {
-                _originalAlarmNumber = AlarmNumber;
+                _numberBeforeOffline = AlarmNumber;
                 AlarmNumber = 0;
                 return;
             }
 
-            AlarmNumber = _originalAlarmNumber;
+            AlarmNumber = _numberBeforeOffline;
         }
 
         /// <summary>
@@ -182,9 +183,9 @@ namespace EventMonitorConfigTool.ViewModels
             Alarm.Number = AlarmNumber;
 
             // An offline alarm is always stored with number 0, whatever was typed.
+            Alarm.IsOfflineAlarm = IsOfflineAlarm;
             if(IsOfflineAlarm)
             {
-                Alarm.IsOfflineAlarm = true;
                 Alarm.Number = 0;
             }
 
@@ -245,7 +246,8 @@ namespace EventMonitorConfigTool.ViewModels
                 Alarm = new AlarmModel(editAlarm);
                 // The comparison ignores case, so a stored "use_integration_id" also counts.
                 UseIntegrationId = (Alarm.SourceDeviceId?.ToUpper() == "USE_INTEGRATION_ID");
-                var tmpDevice = DeviceList.FirstOrDefault(dev => dev.Value == Alarm.SourceDeviceId);
+                // A source saved as None is stored as a null id.
+                var tmpDevice = DeviceList.FirstOrDefault(dev => dev.Value == (Alarm.SourceDeviceId ?? "NONE"));
 
                 if (tmpDevice != null)
                 {

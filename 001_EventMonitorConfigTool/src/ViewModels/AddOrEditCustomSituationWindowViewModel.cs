@@ -502,7 +502,8 @@ namespace EventMonitorConfigTool.ViewModels
 				// A stored device id that is not in the current device list is added as its own
 				// entry, so saving does not silently change the source device. This is not done
 				// when the integration id is in use.
-				PropertyModel selectedDevice = DeviceList.FirstOrDefault(dev => dev.Value == Situation.SourceDeviceId);
+				// No source device is stored as a null id, which is the None entry.
+				PropertyModel selectedDevice = DeviceList.FirstOrDefault(dev => dev.Value == (Situation.SourceDeviceId ?? "NONE"));
 
 				if (selectedDevice != null)
 				{

@@ -350,7 +350,7 @@ namespace EventMonitorConfigTool.ViewModels
                 if (Subscription.AckState == AckStates.Default)
                 {
                     UseDefaultAckState = _originalDefaultAckState = true;
-                    Subscription.AckState = AckStates.AckNeeded;
+                    Subscription.AckState = OriginalAckState = AckStates.AckNeeded;
                 }
 
                 if (string.IsNullOrEmpty(Subscription.SourceDeviceId))

@@ -342,6 +342,10 @@ namespace EventMonitorConfigTool.ViewModels
 
                 SettingsService.SaveCustomSituations();
 
+                // With no alarm selected, the new situation is only saved.
+                if (SelectedSituation == null)
+                    return;
+
                 // Assign the new situation type to the current selection.
                 SelectedSituation.Type = vm.Situation.SituationType;
 

@@ -321,28 +321,32 @@ namespace EventMonitorConfigTool.ViewModels
                 if(deleteOptions.Result == DeviceDeleteOptions.Cancel)
                     return;
 
-                // Delete situation from RDA - if they selected both
-                foreach (var situation in SelectedSituations)
+                try
                 {
-                    // Server-side situations are matched by SituationType, and only the first
-                    // match is deleted.
-                    if (deleteOptions.Result == DeviceDeleteOptions.Both)
+                    // Delete situation from RDA - if they selected both
+                    foreach (var situation in SelectedSituations)
                     {
-                        var sitToDelete = VxService.AllSituations.FirstOrDefault(sit => sit.SituationType == situation.SituationType);
-                        if (sitToDelete != null)
+                        // Server-side situations are matched by SituationType, and only the first
+                        // match is deleted.
+                        if (deleteOptions.Result == DeviceDeleteOptions.Both)
                         {
-                            VxService.DeleteSituation(sitToDelete);
+                            var sitToDelete = VxService.AllSituations.FirstOrDefault(sit => sit.SituationType == situation.SituationType);
+                            if (sitToDelete != null)
+                            {
+                                VxService.DeleteSituation(sitToDelete);
+                            }
                         }
+
+                        // Delete from tool config file
+                        SettingsService.CustomSituationList.Remove(situation);
                     }
-
-                    // Delete from tool config file
-                    SettingsService.CustomSituationList.Remove(situation);
                 }
-
-                // Saved once after the loop. If a server delete throws partway, the catch below
-                // skips this save, so earlier removals stay in memory but are not written to the
-                // file.
-                SettingsService.SaveCustomSituations();
+                finally
+                {
+                    // Saved once after the loop, and also when a server delete throws partway, so
+                    // the file keeps the removals made so far.
+                    SettingsService.SaveCustomSituations();
+                }
             }
             catch (Exception ex)
             {

@@ -527,9 +527,9 @@ namespace EventMonitorConfigTool.ViewModels
                 return;
             }
 
-            // The original click is not marked handled, so the grid still sees it. Re-raising a
-            // MouseDown at Input priority sends the grid a second click once validation has
-            // passed.
+            // The original click is marked handled, and a MouseDown re-raised at Input priority
+            // sends the grid the click once validation has passed.
+            e.Handled = true;
             dataGrid.Dispatcher.BeginInvoke((Action)(() =>
             {
                 // Recreate the event so the grid handles it, now that validation has taken place.
@@ -757,7 +757,9 @@ namespace EventMonitorConfigTool.ViewModels
             SelectedMonitorNumber = 1;
             SelectedCell = 1;
             SelectedCameraNumber = 1;
+            SelectedPresetItem = null;
             SelectedPreset = null;
+            SelectedPatternItem = null;
             SelectedPattern = null;
             SelectedLayout = CellLayouts.CellLayout1x1;
             SelectedRelay = 1;
@@ -781,6 +783,7 @@ namespace EventMonitorConfigTool.ViewModels
                     }
                     else
                     {
+                        SelectedMonitor = null;
                         SelectedMonitorNumber = newCommand.Monitor;
                     }
 
@@ -792,11 +795,12 @@ namespace EventMonitorConfigTool.ViewModels
                     }
                     else
                     {
+                        SelectedDataSource = null;
                         SelectedCameraNumber = newCommand.Camera;
                     }
 
-                    // Presets are loaded for SelectedDataSource. When the new command's camera had
-                    // no match, this is still the previous camera, so its presets may be shown.
+                    // Presets are loaded for SelectedDataSource, which is null when the new
+                    // command's camera had no match.
                     UpdatePresets(SelectedDataSource);
                     var presetItem = PresetList.FirstOrDefault(ptzPreset => ptzPreset.Name == newCommand.Preset);
                     if (presetItem != null)
@@ -1045,10 +1049,6 @@ namespace EventMonitorConfigTool.ViewModels
             switch (command.Name)
             {
                 case CommandNames.SetLayout:
-                    // Validating a SetLayout command resets the chosen layout to 1x1, so any
-                    // layout picked before validation is overwritten here.
-                    SelectedLayout = CellLayouts.CellLayout1x1;
-
                     if (SelectedMonitor == null && MonitorList.Count > 0)
                     {
                         ErrorText = "The Monitor can not be empty.";

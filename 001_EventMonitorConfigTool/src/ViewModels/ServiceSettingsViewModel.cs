@@ -103,7 +103,7 @@ namespace EventMonitorConfigTool.ViewModels
          DebugLevel = (LogLevels)SettingsService.EventMonitorSettings.DebugLevel;
          VxCorePort = SettingsService.EventMonitorSettings.VxCorePort;
 
-         if (!string.IsNullOrEmpty(SettingsService.EventMonitorSettings.VxUsername) && VxCoreAddress != "10.221.213.232")
+         if (!string.IsNullOrEmpty(SettingsService.EventMonitorSettings.VxCoreAddress) && VxCoreAddress != "10.221.213.232")
          {
             VxCoreAddress = SettingsService.EventMonitorSettings.VxCoreAddress;
          }

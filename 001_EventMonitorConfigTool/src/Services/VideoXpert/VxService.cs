@@ -426,11 +426,11 @@ namespace EventMonitorConfigTool.Services.VideoXpert
                 {
                     await Login(info);
 
-                    // Waits ten seconds between failed attempts. This is skipped once cancellation
-                    // is requested, so Logout does not wait out the delay.
+                    // Waits ten seconds between failed attempts. This is skipped, or cut short, once
+                    // cancellation is requested, so Logout does not wait out the delay.
                     if (!IsLoggedIn && !_loginForeverCts.IsCancellationRequested)
                     {
-                        await Task.Delay(TimeSpan.FromSeconds(10));
+                        await Task.Delay(TimeSpan.FromSeconds(10), _loginForeverCts.Token).ContinueWith(delay => { });
                     }
                 }
 
@@ -444,22 +444,23 @@ namespace EventMonitorConfigTool.Services.VideoXpert
 
         public async Task Logout()
         {
-            if (_loginForeverCts != null)
+            var loginForeverCts = _loginForeverCts;
+            if (loginForeverCts != null)
             {
-                _loginForeverCts.Cancel();
+                loginForeverCts.Cancel();
                 // Waits for the loop to finish, including any login attempt in progress, before
                 // checking state and tearing down.
                 await _loginForeverTask;
             }
 
-            if (!IsLoggedIn)
+            // A session whose connection dropped is torn down too.
+            if (_system == null)
             {
                 Log.Debug("Unable to Logout, not logged in");
                 return;
             }
 
-            // Goes through Run without force; it runs only while IsLoggedIn still holds once the
-            // semaphore is acquired.
+            // Goes through Run with force, so it runs also while the connection is down.
             await Run(() =>
             {
                 // Set false first so that IsLoggedIn reads false before the session is disposed.
@@ -470,7 +471,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
                 Info = null;
                 _isOnline = false;
                 ConnectionChanged?.Invoke(this, _isOnline);
-            });
+            }, true);
         }
 
         private async Task Run(Action action, bool force = false)
