@@ -76,7 +76,7 @@ namespace EventMonitorConfigTool.Tests
         {
             var folder = TestSupport.NewFolder();
             foreach (var name in new[] { "defaultVxEventMonitorServiceSettings.xml", "defaultAlarmConfiguration.xml" })
-                File.Copy(Path.Combine(TestSupport.RepoRoot, "002_VxEventServer", name), Path.Combine(folder, name));
+                File.Copy(Path.Combine(TestSupport.RepoRoot, "VxEventServer", name), Path.Combine(folder, name));
             var localFile = Path.Combine(folder, "local", "LocalSettings.xml");
             var service = new SettingsService(folder, localFile);
             service.Load();
