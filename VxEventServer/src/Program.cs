@@ -35,7 +35,7 @@ namespace VxEventServer
             {
                 string[] words = line.Trim().Split(new[] { ' ' }, 2);
                 string argument = words.Length > 1 ? words[1] : string.Empty;
-                string[] numbers = argument.Split(' ');
+                string[] parts = argument.Split(' ');
                 try
                 {
                     switch (words[0])
@@ -53,7 +53,7 @@ namespace VxEventServer
                             Console.WriteLine(manager.ListSituations(argument));
                             break;
                         case "relay":
-                            Console.WriteLine(manager.SetRelayState(int.Parse(numbers[0]), int.Parse(numbers[1]), numbers.Length > 2 ? numbers[2] : "") ? "OK" : "FAILED");
+                            Console.WriteLine(manager.SetRelayState(int.Parse(parts[0]), int.Parse(parts[1]), parts.Length > 2 ? parts[2] : "") ? "OK" : "FAILED");
                             break;
                         case "savemonitor":
                             Console.WriteLine(manager.SaveMonitorState(int.Parse(argument)) ? "OK" : "FAILED");

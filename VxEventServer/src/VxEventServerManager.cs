@@ -88,9 +88,9 @@ namespace VxEventServer
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(VxEventMonitorServiceSettings));
                 // Written where it is read from, the program folder.
-                StreamWriter write = new StreamWriter(GetFullPath(VxEventMonitorServiceSettingsFileName));
-                serializer.Serialize(write, _settings);
-                write.Close();
+                StreamWriter writer = new StreamWriter(GetFullPath(VxEventMonitorServiceSettingsFileName));
+                serializer.Serialize(writer, _settings);
+                writer.Close();
 
                 _settings.SetChanged(false);
             }
@@ -271,10 +271,10 @@ namespace VxEventServer
         /// <summary>
         /// Returns false when Init has not run, instead of throwing.
         /// </summary>
-        public bool SetRelayState(int relay, int ONOFF, string ipAddress = "")
+        public bool SetRelayState(int relay, int state, string ipAddress = "")
         {
 
-            return _VxEventHandler != null && _VxEventHandler.SetRelayState(relay, ONOFF, ipAddress);
+            return _VxEventHandler != null && _VxEventHandler.SetRelayState(relay, state, ipAddress);
         }
 
         public bool SaveMonitorState(int monitor)

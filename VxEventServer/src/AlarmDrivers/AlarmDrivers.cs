@@ -150,7 +150,7 @@ namespace VxEventServer.AlarmDrivers
         /// </summary>
         public virtual bool Trigger(int channelIdx, bool enableRelay)
         {
-            bool connectSuccess = false;
+            bool triggered = false;
             // Trigger New DO
             if (_outputChannels > 0 && channelIdx < _outputChannels)
             {
@@ -158,11 +158,11 @@ namespace VxEventServer.AlarmDrivers
                 if (connection != null && _modbusClient.Connected)
                 {
                     connection.WriteSingleCoil(DoStart+channelIdx, enableRelay);
-                    connectSuccess = true;
+                    triggered = true;
                 }
             }
 
-            return connectSuccess;
+            return triggered;
         }
 
     }
@@ -228,8 +228,7 @@ namespace VxEventServer.AlarmDrivers
                 CanConnect = connection.Connected;
                 if (CanConnect)
                 {
-                    // Input reads start at literal address 1, which matches DiStart.
-                    connection.ConSocket.Modbus().ReadInputStatus(1, _inputChannels, out data);
+                    connection.ConSocket.Modbus().ReadInputStatus(DiStart, _inputChannels, out data);
                     return data;
                 }
             }
@@ -239,7 +238,7 @@ namespace VxEventServer.AlarmDrivers
 
         public virtual bool Trigger(int channelIdx, bool enableRelay)
         {
-            bool connectSuccess = false;
+            bool triggered = false;
             // Trigger New DO
             if (_outputChannels > 0 && channelIdx < _outputChannels)
             {
@@ -248,12 +247,12 @@ namespace VxEventServer.AlarmDrivers
                     CanConnect = connection.Connected;
                     if (CanConnect)
                     {
-                        connectSuccess = connection.ConSocket.Modbus().ForceSingleCoil(DoStart+channelIdx, enableRelay );
+                        triggered = connection.ConSocket.Modbus().ForceSingleCoil(DoStart+channelIdx, enableRelay );
                     }
                 }
             }
 
-            return connectSuccess;
+            return triggered;
         }
     }
 
@@ -420,24 +419,24 @@ namespace VxEventServer.AlarmDrivers
         /// </summary>
         protected int ConvertToInt(string numberStr)
         {
-            int r = 0;
+            int number = 0;
             try
             {
                 if ( numberStr.Contains("0x") )
                 {
                     numberStr = numberStr.Replace("0x", "");
-                    r = int.Parse(numberStr, NumberStyles.HexNumber);
+                    number = int.Parse(numberStr, NumberStyles.HexNumber);
 
                 }
                 else
                 {
-                    r = int.Parse(numberStr);
+                    number = int.Parse(numberStr);
                 }
             }
             catch
             {
             }
-            return r;
+            return number;
         }
 
         /// <summary>
@@ -445,24 +444,24 @@ namespace VxEventServer.AlarmDrivers
         /// </summary>
         protected byte ConvertToByte(string numberStr)
         {
-            byte r = 0;
+            byte number = 0;
             try
             {
                 if (numberStr.Contains("0x"))
                 {
                     numberStr = numberStr.Replace("0x", "");
-                    r = byte.Parse(numberStr, NumberStyles.HexNumber);
+                    number = byte.Parse(numberStr, NumberStyles.HexNumber);
 
                 }
                 else
                 {
-                    r = byte.Parse(numberStr);
+                    number = byte.Parse(numberStr);
                 }
             }
             catch
             {
             }
-            return r;
+            return number;
         }
     }
 
@@ -479,7 +478,7 @@ namespace VxEventServer.AlarmDrivers
         {
             base.SetConfiguration(alarmDevice);
 
-            // create the wrapper using modbus easylib
+            // create the wrapper using EasyModbus
             _easyWrapper = new EasyModBusWrapper(IpAddress, NumberOfInputs, NumberOfOutputs, StartInputs, StartOutputs, StartHolding, UnitId );
         }
         public  bool SetOutputState( int output, int state )
@@ -700,9 +699,8 @@ namespace VxEventServer.AlarmDrivers
         }
         public bool GetOutputState(int output, out int state)
         {
-            bool result = false;
             state = 0;
-            return result;
+            return false;
         }
 
         public List<int> GetOutputStates()
@@ -712,9 +710,8 @@ namespace VxEventServer.AlarmDrivers
         }
         public bool GetInputState(int input, out int state)
         {
-            bool result = false;
             state = 0;
-            return result;
+            return false;
         }
 
         public List<int> GetInputStates()

@@ -193,32 +193,32 @@ namespace VxEventServer.AlarmListeners
                                 // message format is: <set|reset|heartbeat>|<device id>[|<event>|<threshold>|<value>]
                                 HaloMessage haloMsg = new HaloMessage();
 
-                                string[] message = request.Split('|');
+                                string[] fields = request.Split('|');
                                 // A message needs at least a command and a device id; anything
                                 // shorter is dropped and the connection closed. An unknown command
                                 // still goes to the callback with Alarmed and Alive both false.
-                                if (message.Length > 1)
+                                if (fields.Length > 1)
                                 {
-                                    if (message[0] == "set")
+                                    if (fields[0] == "set")
                                     {
                                         haloMsg.Alarmed = true;
                                     }
-                                    else if (message[0] == "reset")
+                                    else if (fields[0] == "reset")
                                     {
                                         haloMsg.Alarmed = false;
                                     }
-                                    else if (message[0] == "heartbeat")
+                                    else if (fields[0] == "heartbeat")
                                     {
                                         haloMsg.Alive = true;
                                     }
 
-                                    haloMsg.DeviceIdentifier = TrimString(message[1]);
+                                    haloMsg.DeviceIdentifier = TrimString(fields[1]);
                                     // if the message has at least the event descriptor extract the rest of the data
-                                    if (message.Length > 4)
+                                    if (fields.Length > 4)
                                     {
-                                        haloMsg.EventDescription = TrimString(message[2]);
-                                        haloMsg.Threshold = TrimString(message[3]);
-                                        haloMsg.Value = TrimString(message[4]);
+                                        haloMsg.EventDescription = TrimString(fields[2]);
+                                        haloMsg.Threshold = TrimString(fields[3]);
+                                        haloMsg.Value = TrimString(fields[4]);
                                     }
 
                                     if (_alarmStateChangeCallback != null)
