@@ -385,9 +385,7 @@ namespace EventMonitorConfigTool.Models
 		public object Clone()
 		{
 			// Don't include alarms by default, otherwise it'll copy the entirety of the camera settings.
-			AlarmDeviceModel ret = new AlarmDeviceModel(this, false);
-
-			return ret;
+			return new AlarmDeviceModel(this, false);
 		}
 
 		/// <summary>

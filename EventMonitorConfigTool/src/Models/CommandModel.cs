@@ -454,13 +454,13 @@ namespace EventMonitorConfigTool.Models
         /// <summary>
         /// Takes the command name and converts it to a string
         /// </summary>
-        /// <param name="state">The state.</param>
+        /// <param name="name">The command name.</param>
         /// <returns>System.String.</returns>
-        public string GetCommandNameString(CommandNames state)
+        public string GetCommandNameString(CommandNames name)
         {
             // These strings must match what GetCommandName accepts, so that a command survives a
             // round trip through the server format unchanged.
-            switch (state)
+            switch (name)
             {
                 case CommandNames.DisconnectCamera:
                     return "DisconnectCamera";

@@ -109,14 +109,14 @@ namespace EventMonitorConfigTool.Models
         public void SetTimeOptions(string time, bool isStart)
         {
             // Unparsable or empty input leaves the time and the enabled flag unchanged.
-            if (!DateTime.TryParse(time, out DateTime time1)) return;
+            if (!DateTime.TryParse(time, out DateTime parsedTime)) return;
             if (isStart)
             {
-                StartTime = time1;
+                StartTime = parsedTime;
             }
             else
             {
-                EndTime = time1;
+                EndTime = parsedTime;
             }
             // Either a start or an end time alone enables the time restriction.
             AreTimesEnabled = true;

@@ -171,8 +171,7 @@ namespace EventMonitorConfigTool.ViewModels
         /// </summary>
         private void ExecuteSaveCommand(ICloseable window)
         {
-            var w = window;
-            if (w == null) return;
+            if (window == null) return;
 
             ValidateFields();
 
@@ -206,8 +205,8 @@ namespace EventMonitorConfigTool.ViewModels
                 Alarm.SourceDeviceName = SelectedDevice.Key;
             }
 
-            w.DialogResult = true;
-            w.Close();
+            window.DialogResult = true;
+            window.Close();
         }
 
         /// <summary>
@@ -247,11 +246,11 @@ namespace EventMonitorConfigTool.ViewModels
                 // The comparison ignores case, so a stored "use_integration_id" also counts.
                 UseIntegrationId = (Alarm.SourceDeviceId?.ToUpper() == "USE_INTEGRATION_ID");
                 // A source saved as None is stored as a null id.
-                var tmpDevice = DeviceList.FirstOrDefault(dev => dev.Value == (Alarm.SourceDeviceId ?? "NONE"));
+                var storedDevice = DeviceList.FirstOrDefault(dev => dev.Value == (Alarm.SourceDeviceId ?? "NONE"));
 
-                if (tmpDevice != null)
+                if (storedDevice != null)
                 {
-                    SelectedDevice = tmpDevice;
+                    SelectedDevice = storedDevice;
                 }
                 else if (!UseIntegrationId)
                 {
@@ -290,8 +289,8 @@ namespace EventMonitorConfigTool.ViewModels
             // Offline alarms and the alarm being edited are left out; for example, editing alarm 5
             // and keeping 5 does not report a clash.
             var alarmNumberExists = _selectedAlarmDevice.Alarms
-                .Where(dev => dev.Number != _originalAlarmNumber && !dev.IsOfflineAlarm)
-                .Any(dev => dev.Number == AlarmNumber);
+                .Where(alarm => alarm.Number != _originalAlarmNumber && !alarm.IsOfflineAlarm)
+                .Any(alarm => alarm.Number == AlarmNumber);
 
             if(alarmNumberExists)
                 NumberErrorText = "This alarm number is already in use.";

@@ -106,16 +106,15 @@ namespace EventMonitorConfigTool.ViewModels
         /// </summary>
         private void ExecuteSaveCommand(ICloseable window)
         {
-            var w = window;
-            if (w == null) return;
+            if (window == null) return;
 
             ValidateFields();
 
             if (!string.IsNullOrEmpty(KeyErrorText) || !string.IsNullOrEmpty(ValueErrorText))
                 return;
 
-            w.DialogResult = true;
-            w.Close();
+            window.DialogResult = true;
+            window.Close();
         }
 
         /// <summary>

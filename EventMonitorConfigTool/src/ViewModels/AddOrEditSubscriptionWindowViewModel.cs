@@ -33,7 +33,7 @@ namespace EventMonitorConfigTool.ViewModels
         private PropertyModel _selectedDevice;
         private CustomSituationModel _selectedSituation;
         private int _selectedSituationCategoriesTypeIndex;
-        private SituationModel _situation;
+        private SituationModel _subscription;
         private bool _useAnySourceDevice;
         private bool _useSpecificSourceDevice;
         private bool _useDefaultAckState;
@@ -89,8 +89,8 @@ namespace EventMonitorConfigTool.ViewModels
 
         public SituationModel Subscription
         {
-            get { return _situation; }
-            set { Set(ref _situation, value); }
+            get { return _subscription; }
+            set { Set(ref _subscription, value); }
         }
 
         public string OriginalSourceDeviceId
@@ -284,10 +284,10 @@ namespace EventMonitorConfigTool.ViewModels
 
             // A stored source that does not belong to this service type is not found here, so the
             // dialog falls back to "any source".
-            var tmpDevice = DeviceList.FirstOrDefault(dev => dev.Value == Subscription.SourceDeviceId);
-            SelectedDevice = tmpDevice;
+            var matchingDevice = DeviceList.FirstOrDefault(dev => dev.Value == Subscription.SourceDeviceId);
+            SelectedDevice = matchingDevice;
             HasSourceDevices = DeviceList.Count > 0;
-            UseAnySourceDevice = (tmpDevice == null || !HasSourceDevices);
+            UseAnySourceDevice = (matchingDevice == null || !HasSourceDevices);
         }
 
         /// <summary>
@@ -296,8 +296,7 @@ namespace EventMonitorConfigTool.ViewModels
         /// </summary>
         private void ExecuteSaveCommand(ICloseable window)
         {
-            var w = window;
-            if (w == null) return;
+            if (window == null) return;
 
             if (string.IsNullOrEmpty(SelectedSituation.SituationType))
                 return;
@@ -322,8 +321,8 @@ namespace EventMonitorConfigTool.ViewModels
                 Subscription.AckState = AckStates.Default;
             }
 
-            w.DialogResult = true;
-            w.Close();
+            window.DialogResult = true;
+            window.Close();
         }
 
         /// <summary>
@@ -391,9 +390,9 @@ namespace EventMonitorConfigTool.ViewModels
             {
                 // Without a stored type, the raw source id is kept as its own entry, but the
                 // selection-changed call after LoadSettings clears DeviceList again.
-                var tmpDevice = new PropertyModel(Subscription?.SourceDeviceId, Subscription?.SourceDeviceId);
-                DeviceList.Add(tmpDevice);
-                SelectedDevice = tmpDevice;
+                var storedDevice = new PropertyModel(Subscription?.SourceDeviceId, Subscription?.SourceDeviceId);
+                DeviceList.Add(storedDevice);
+                SelectedDevice = storedDevice;
             }
         }
 

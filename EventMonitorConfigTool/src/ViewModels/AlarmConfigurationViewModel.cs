@@ -39,7 +39,7 @@ namespace EventMonitorConfigTool.ViewModels
         {
             // This subscription is made in the constructor and is never removed here. The handler
             // fills in source device names whenever the video server's device list changes.
-            VxService.DeviceListUpdated += VxApiSvcOnDeviceListUpdated;
+            VxService.DeviceListUpdated += VxServiceOnDeviceListUpdated;
 
             AddAlarmCommand = new RelayCommand(ExecuteAddAlarmCommand, () => SelectedAlarmDevice != null);
             AddAlarmDeviceCommand = new RelayCommand(ExecuteAddAlarmDeviceCommand);
@@ -253,7 +253,7 @@ namespace EventMonitorConfigTool.ViewModels
             }
         }
 
-        private void VxApiSvcOnDeviceListUpdated(object sender, EventArgs args)
+        private void VxServiceOnDeviceListUpdated(object sender, EventArgs args)
         {
             var cachedDevices = VxService.AllDevices;
 
@@ -269,12 +269,12 @@ namespace EventMonitorConfigTool.ViewModels
                     }
                     else
                     {
-                        var agent = cachedDevices.FirstOrDefault(dev => dev.Id == alarm.SourceDeviceId);
+                        var sourceDevice = cachedDevices.FirstOrDefault(dev => dev.Id == alarm.SourceDeviceId);
                         // Alarms whose source is missing from the cache keep the name they already
                         // had.
-                        if (agent != null)
+                        if (sourceDevice != null)
                         {
-                            alarm.SourceDeviceName = agent.Name;
+                            alarm.SourceDeviceName = sourceDevice.Name;
                         }
                     }
                 }

@@ -124,13 +124,13 @@ namespace EventMonitorConfigTool.ViewModels
         private void ExecuteEditDeviceCommand()
 		{
 			AddOrEditAlarmDeviceWindowViewModel viewModel = new AddOrEditAlarmDeviceWindowViewModel(DeviceModel);
-			AddOrEditAlarmDeviceWindow addAlarmDeviceWindow = new AddOrEditAlarmDeviceWindow
+			AddOrEditAlarmDeviceWindow editAlarmDeviceWindow = new AddOrEditAlarmDeviceWindow
 			{
 				DataContext = viewModel,
 				Owner = Application.Current.MainWindow
 			};
 
-			addAlarmDeviceWindow.ShowDialog();
+			editAlarmDeviceWindow.ShowDialog();
 		}
 
 		private void ExecuteRemoveAlarmDeviceCommand()

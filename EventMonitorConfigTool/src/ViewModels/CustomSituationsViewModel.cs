@@ -20,7 +20,6 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Data;
 
-using GuiDevice = VxSdkNet.Device; // this is to alias the VxSdkNet.Device to make it unique sinc there is a lib referenced with the same name
 
 namespace EventMonitorConfigTool.ViewModels
 {
@@ -288,12 +287,12 @@ namespace EventMonitorConfigTool.ViewModels
         /// <summary>
         /// Executes the cells changed command.
         /// </summary>
-        /// <param name="e">The <see cref="DataGrid"/> instance containing the event data.</param>
-        private void ExecuteCellsChangedCommand(DataGrid e)
+        /// <param name="dataGrid">The <see cref="DataGrid"/> whose selected rows are taken.</param>
+        private void ExecuteCellsChangedCommand(DataGrid dataGrid)
         {
             // Builds a new list on each call, so the setter always sees a changed value and
             // re-raises the Has* flags.
-            SelectedSituations = e.SelectedItems.Cast<CustomSituationModel>().ToList();
+            SelectedSituations = dataGrid.SelectedItems.Cast<CustomSituationModel>().ToList();
             // The details reflect SelectedSituation, not the whole selection, so they show one
             // situation even when several rows are selected.
             UpdateNotificationDetails();

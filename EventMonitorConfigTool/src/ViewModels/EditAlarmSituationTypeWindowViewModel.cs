@@ -146,17 +146,17 @@ namespace EventMonitorConfigTool.ViewModels
             if (!(item is CustomSituationModel situation))
                 return true;
 
-            var ret = true;
+            var matches = true;
 
             // Index 0 means no category filter; any other index must be valid in
             // Constants.SituationTypesFiltering.
             if (SelectedSituationCategoriesTypeIndex != 0)
-                ret = Equals(situation.Type, Constants.SituationTypesFiltering[SelectedSituationCategoriesTypeIndex]);
+                matches = Equals(situation.Type, Constants.SituationTypesFiltering[SelectedSituationCategoriesTypeIndex]);
 
             if (!string.IsNullOrEmpty(FilterText))
-                ret = ret && situation.Name.IndexOf(_filterText, StringComparison.CurrentCultureIgnoreCase) >= 0;
+                matches = matches && situation.Name.IndexOf(_filterText, StringComparison.CurrentCultureIgnoreCase) >= 0;
 
-            return ret;
+            return matches;
         }
     }
 }

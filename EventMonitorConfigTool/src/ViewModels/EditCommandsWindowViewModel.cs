@@ -533,11 +533,11 @@ namespace EventMonitorConfigTool.ViewModels
             dataGrid.Dispatcher.BeginInvoke((Action)(() =>
             {
                 // Recreate the event so the grid handles it, now that validation has taken place.
-                RoutedEventArgs a = new MouseButtonEventArgs(e.MouseDevice, 0, e.ChangedButton)
+                RoutedEventArgs mouseDownArgs = new MouseButtonEventArgs(e.MouseDevice, 0, e.ChangedButton)
                 {
                     RoutedEvent = UIElement.MouseDownEvent
                 };
-                (e.OriginalSource as UIElement)?.RaiseEvent(a);
+                (e.OriginalSource as UIElement)?.RaiseEvent(mouseDownArgs);
             }), System.Windows.Threading.DispatcherPriority.Input); 
         }
 
@@ -949,7 +949,7 @@ namespace EventMonitorConfigTool.ViewModels
         /// </summary>
         private void ExecuteSaveCommand(ICloseable window)
         {
-            if (!(window is ICloseable closeable))
+            if (window == null)
             {
                 return;
             }
@@ -959,8 +959,8 @@ namespace EventMonitorConfigTool.ViewModels
                 UpdateCommand(SelectedCommand);
             }
 
-            closeable.DialogResult = true;
-            closeable.Close();
+            window.DialogResult = true;
+            window.Close();
         }
 
         /// <summary>

@@ -100,7 +100,7 @@ namespace EventMonitorConfigTool.ViewModels
             HaloListenPort = port;
          }
 
-         DebugLevel = (LogLevels)SettingsService.EventMonitorSettings.DebugLevel;
+         DebugLevel = SettingsService.EventMonitorSettings.DebugLevel;
          VxCorePort = SettingsService.EventMonitorSettings.VxCorePort;
 
          if (!string.IsNullOrEmpty(SettingsService.EventMonitorSettings.VxCoreAddress) && VxCoreAddress != "10.221.213.232")

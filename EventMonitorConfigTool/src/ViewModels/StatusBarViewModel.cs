@@ -67,7 +67,7 @@ namespace EventMonitorConfigTool.ViewModels
             IsUpdateNeeded = true;
         }
 
-        private void VxApiSvcOnConnectionChanged(object sender, bool isOnline)
+        private void VxServiceOnConnectionChanged(object sender, bool isOnline)
         {
             VxOnlineStatus = isOnline ? "Connected" : "Disconnected";
             // The login result is read again on every connection change, so the licence flags
@@ -89,7 +89,7 @@ namespace EventMonitorConfigTool.ViewModels
 
             // The handlers are attached after the initial values are read, so any event raised in
             // between is reflected only by the next change.
-            VxService.ConnectionChanged += VxApiSvcOnConnectionChanged;
+            VxService.ConnectionChanged += VxServiceOnConnectionChanged;
             SettingsService.ServiceStatusChanged += ServiceControlOnServiceStatusChanged;
             SettingsService.ConfigFileUpdated += SettingsServiceOnConfigFileUpdated;
             ServiceStatus = SettingsService.ServiceStatus;
@@ -138,10 +138,10 @@ namespace EventMonitorConfigTool.ViewModels
             else
             {
                 // An undefined enum value gives null and leaves the message empty.
-                var str = Enum.GetName(typeof(Value), result);
-                if (str != null)
+                var reason = Enum.GetName(typeof(Value), result);
+                if (reason != null)
                     VxLoginStatus =
-                        $"Failed to connect to VideoXpert system: {Regex.Replace(str, "(\\B[A-Z]+?(?=[A-Z][^A-Z])|\\B[A-Z]+?(?=[^A-Z]))", " $1")}";
+                        $"Failed to connect to VideoXpert system: {Regex.Replace(reason, "(\\B[A-Z]+?(?=[A-Z][^A-Z])|\\B[A-Z]+?(?=[^A-Z]))", " $1")}";
             }
         }
     }

@@ -118,9 +118,9 @@ namespace EventMonitorConfigTool.ViewModels
             // data sources, storages, monitors, relays, then devices.
             var allDevices = new ObservableCollection<PropertyModel>();
 
-            foreach (AlarmInput alarm in VxService.AllAlarmInputs)
+            foreach (AlarmInput alarmInput in VxService.AllAlarmInputs)
             {
-                allDevices.Add(new PropertyModel(alarm.Name, alarm.Id));
+                allDevices.Add(new PropertyModel(alarmInput.Name, alarmInput.Id));
             }
 
             foreach (DataSource source in VxService.AllDataSources)

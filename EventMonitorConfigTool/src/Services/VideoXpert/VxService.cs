@@ -113,7 +113,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
         /// </summary>
         public async Task ConnectToVx(ServiceSettingsModel eventMonitorSettings)
         {
-            var loginFoereverTask = Task.Run(async () =>
+            var loginTask = Task.Run(async () =>
             {
                 // Logout cancels and awaits an existing retry loop first; otherwise LoginForever
                 // would return early with "already trying".
@@ -138,7 +138,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
                 }
             });
 
-            await Task.WhenAll(loginFoereverTask);
+            await Task.WhenAll(loginTask);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace EventMonitorConfigTool.Services.VideoXpert
                         TestConnectionLoginResult = await Run(() => system.Login(info.Username, info.Password), true);
                     }
 
-                    // GracePeriod counts as a successful login, and only then is an expiration
+                    // ClientLicenseIsGrace counts as a successful login, and only then is an expiration
                     // time recorded.
                     if (TestConnectionLoginResult != Value.Success && TestConnectionLoginResult != Value.ClientLicenseIsGrace)
                     {

@@ -19,9 +19,9 @@ namespace EventMonitorConfigTool.Services.VideoXpert.Types
             {
                 var valid = !string.IsNullOrEmpty(Host);
                 valid &= Port != 0;
-                var userPw = (valid && !string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password));
-                var token = (valid && !string.IsNullOrEmpty(AuthToken));
-                valid = userPw || token;
+                var hasCredentials = (valid && !string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password));
+                var hasToken = (valid && !string.IsNullOrEmpty(AuthToken));
+                valid = hasCredentials || hasToken;
                 return valid;
             }
         }
