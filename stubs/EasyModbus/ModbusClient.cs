@@ -27,20 +27,14 @@ namespace EasyModbus
         public void Connect()
         {
             var tcp = new TcpClient();
-            bool ok;
             try
             {
-                ok = tcp.ConnectAsync(_ip, _port).Wait(3000) && tcp.Connected;
+                tcp.Connect(_ip, _port);
             }
-            catch (AggregateException e)
+            catch (SocketException e)
             {
                 tcp.Close();
-                throw new IOException("Connection to " + _ip + ":" + _port + " failed: " + e.InnerException.Message);
-            }
-            if (!ok)
-            {
-                tcp.Close();
-                throw new IOException("Connection to " + _ip + ":" + _port + " timed out");
+                throw new IOException("Connection to " + _ip + ":" + _port + " failed: " + e.Message);
             }
             tcp.ReceiveTimeout = 1000;
             tcp.SendTimeout = 1000;
